@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Xml;
+
+namespace LANVATIA.Persistent
+{
+    /// <summary>
+    /// Xml数据持久化
+    /// </summary>
+    public class XmlPersistent<T> where T : new()
+    {
+        /// <summary>
+        /// Xml
+        /// </summary>
+        XmlDocument doc;
+        static List<ColumnInfo> columns = new List<ColumnInfo>();
+
+        /// <summary>
+        /// Set to false by GetMemberInfo when a persisted member is marked as a key. Update refuses
+        /// to run while this is still true.
+        /// </summary>
+        static bool isReadonly = true;
+
+        static XmlPersistent()
+        {
+            GetMemberInfo();
+        }
+
+
+        public XmlPersistent(XmlDocument doc)
+        {
+            this.doc = doc;
+        }
+
+        /// <summary>
+        /// 通过元素查询实体对象
+        /// </summary>
+        public List<T> SelectElement(string xpath)
+        {
+            List<T> list = new List<T>();
+            Type type = typeof(T);
+            // Each node matched by the xpath becomes one T. The XPath is evaluated against the
+            // document passed to the constructor.
+            XmlNodeList itemlist = doc.SelectNodes(xpath);
+            foreach (XmlNode node in itemlist)
+            {
+                T obj = new T();
+                list.Add(obj);
+                foreach (ColumnInfo info in columns)
+                {
+                    // Every mapped column must exist as a child element of the matched node. A
+                    // missing child makes SelectSingleNode return null, and reading InnerText then
+                    // throws.
+                    XmlNode value = node.SelectSingleNode(info.MapTo);
+                    //处理可为null类型的数据
+                    object obj2 = value.InnerText;
+
+                    // Conversion uses Convert.ChangeType, so nullable member types cannot be
+                    // converted here.
+                    if (!string.IsNullOrEmpty(value.InnerText))
+                    {
+                        obj2 = Convert.ChangeType(value.InnerText, info.DataType);
+                    }
+                    else
+                    {
+                        // An empty element becomes "0" converted to the member type, so an empty
+                        // int element reads as 0. Empty text stays "" for string members.
+                        if (info.DataType != typeof(string))
+                        {
+                            obj2 = Convert.ChangeType("0", info.DataType);
+                        }
+                    }
+                    if (info.Field)
+                    {
+                        // With DeclaredOnly, members inherited from a base type cannot be set,
+                        // even though GetMemberInfo lists them.
+                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                    }
+                    else
+                    {
+                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                    }
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 通过属性查询实体
+        /// </summary>
+        public List<T> SelectAttribute(string xpath)
+        {
+            List<T> list = new List<T>();
+            Type type = typeof(T);
+            XmlNodeList itemlist = doc.SelectNodes(xpath);
+            foreach (XmlNode node in itemlist)
+            {
+                T obj = new T();
+                list.Add(obj);
+                foreach (ColumnInfo info in columns)
+                {
+                    // Each mapped column is read from an attribute named MapTo on the node. A
+                    // missing attribute throws, and empty text is passed directly to ChangeType.
+                    XmlNode value = node.SelectSingleNode("@" + info.MapTo);
+                    object obj2 = Convert.ChangeType(value.InnerText, info.DataType);
+                    if (info.Field)
+                    {
+                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                    }
+                    else
+                    {
+                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                    }
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 生成元素
+        /// </summary>
+        public string GetElement(string name, T obj)
+        {
+            Type type = typeof(T);
+            System.Xml.Linq.XDocument doc = new System.Xml.Linq.XDocument(new System.Xml.Linq.XDeclaration("1.0", "utf-8", "yes"));
+            System.Xml.Linq.XElement ele = new System.Xml.Linq.XElement(name, "");
+            // The result is not used, but it still runs the XPath against the source document.
+            XmlNodeList list = this.doc.SelectNodes(name);
+            foreach (ColumnInfo info in columns)
+            {
+                object value;
+                if (info.Field)
+                {
+                    value = type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetField, null, obj, null);
+                }
+                else
+                {
+                    value = type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty, null, obj, null);
+                }
+                // Child elements are named after the member Name, not MapTo. A null value produces
+                // an empty element.
+                System.Xml.Linq.XElement eles = new System.Xml.Linq.XElement(info.Name, value);
+                ele.Add(eles);
+            }
+            doc.Add(ele);
+            // XDocument.ToString omits the XML declaration. Only the root element and its contents
+            // are returned.
+            return doc.ToString();
+        }
+
+
+
+        /// <summary>
+        /// 更新元素
+        /// </summary>
+        public void Update(string table, T obj)
+        {
+            // Requires at least one key member. If there is none, an exception is thrown before
+            // anything else happens.
+            if (isReadonly)
+            {
+                throw new Exception("没有定义主键，不能完成更新操作。");
+            }
+            Type type = typeof(T);
+        }
+
+
+        /// <summary>
+        /// 删除元素
+        /// </summary>
+        public void Delete(string table, T obj)
+        {
+        }
+        #region 内部类
+        class ColumnInfo
+        {
+            bool isKey = false;
+            public ColumnInfo(bool field, string name, Type dataType, bool key)
+            {
+                this.field = field;
+                this.name = name;
+                this.mapTo = name;
+                this.dataType = dataType;
+                this.isKey = key;
+            }
+
+            public ColumnInfo(bool field, string name, string mapTo, Type dataType, bool key)
+            {
+                this.field = field;
+                this.name = name;
+                this.mapTo = mapTo;
+                this.dataType = dataType;
+                this.isKey = key;
+            }
+
+            public bool IsKey
+            {
+                get { return isKey; }
+                set { isKey = value; }
+            }
+
+            Type dataType;
+
+            public Type DataType
+            {
+                get { return dataType; }
+                set { dataType = value; }
+            }
+            bool field;
+
+            public bool Field
+            {
+                get { return field; }
+                set { field = value; }
+            }
+            string name;
+
+            public string Name
+            {
+                get { return name; }
+                set { name = value; }
+            }
+            string mapTo;
+
+            public string MapTo
+            {
+                get { return mapTo; }
+                set { mapTo = value; }
+            }
+
+        }
+
+        /// <summary>
+        /// 获取类型对象属性信息
+        /// </summary>
+        public static void GetMemberInfo()
+        {
+            Type em = typeof(T);
+
+
+            #region Property
+            foreach (PropertyInfo info in em.GetProperties())
+            {
+                bool isNew = false;
+                // An attribute with Persistent=false excludes the member. A member with no
+                // attribute is mapped under its own name as a non-key column.
+                foreach (Attribute aa in info.GetCustomAttributes(true))
+                {
+                    if (aa is PersistentAttribute)
+                    {
+                        isNew = true;
+                        if ((aa as PersistentAttribute).Persistent)
+                        {//持久化特性，数据键值，验证改数据列是否为主键。
+                            if ((aa as PersistentAttribute).IsKey)
+                                isReadonly = false;
+                            columns.Add(new ColumnInfo(false, info.Name, (aa as PersistentAttribute).MapTo, info.PropertyType, (aa as PersistentAttribute).IsKey));
+                        }
+                    }
+                }
+                if (!isNew)
+                {//非特性，数据键值
+                    columns.Add(new ColumnInfo(false, info.Name, info.PropertyType, false));
+                }
+            }
+            #endregion
+
+            #region Field
+            foreach (FieldInfo info in em.GetFields())
+            {
+                bool isNew = false;
+                foreach (Attribute aa in info.GetCustomAttributes(true))
+                {
+                    if (aa is PersistentAttribute)
+                    {
+                        isNew = true;
+                        if ((aa as PersistentAttribute).Persistent)
+                        {
+                            if ((aa as PersistentAttribute).IsKey)
+                                isReadonly = false;
+                            columns.Add(new ColumnInfo(true, info.Name, (aa as PersistentAttribute).MapTo, info.FieldType, (aa as PersistentAttribute).IsKey));
+                        }
+                    }
+                }
+                if (!isNew)
+                {
+                    columns.Add(new ColumnInfo(true, info.Name, info.FieldType, false));
+                }
+            }
+            #endregion
+
+        }
+        #endregion
+    }
+}
