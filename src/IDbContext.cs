@@ -50,14 +50,5 @@ namespace LANVATIA.Persistent
 		int Delete<T>(string table, IList<T> list) where T : new();
 		int Delete<T>(Expression<Func<T, bool>> expression) where T : new();
 	}
-	
-	public enum Symbol
-	{
-		Equal,	
-		LessThan,
-		MoreThan,
-		LessOrEqual,
-		MoreOrEqual
-	}
 
 }

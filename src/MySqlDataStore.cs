@@ -165,10 +165,10 @@ namespace LANVATIA.Persistent
                     insertCmd.Parameters.Clear();
                     for (int i = 0; i < table.Columns.Count; i++)
                     {
-                        // Generated insert parameters are numbered from 1, hence i + 1. Columns
+                        // Generated insert parameters are named @p1, @p2 and so on, hence i + 1. Columns
                         // are matched by position, so the DataTable's column order must match the
                         // destination table's.
-                        insertCmd.Parameters.AddWithValue(string.Format("@param{0}", i + 1), row[table.Columns[i].ColumnName]);
+                        insertCmd.Parameters.AddWithValue(string.Format("@p{0}", i + 1), row[table.Columns[i].ColumnName]);
                     }
                     rowEffects += insertCmd.ExecuteNonQuery();
                 }
@@ -312,16 +312,45 @@ namespace LANVATIA.Persistent
             using (MySqlCommand cmd = new MySqlCommand(procedure, connection))
             {
                 if (trans != null) cmd.Transaction = trans;
-                foreach (object param in args)
-                {
-                    // Stored procedure parameters are added by position under the bare name "@",
-                    // so arguments must follow the procedure's parameter order.
-                    if (param == null) cmd.Parameters.AddWithValue("@", DBNull.Value);
-                    else
-                        cmd.Parameters.AddWithValue("@", param);
-                }
                 cmd.CommandType = CommandType.StoredProcedure;
+                // MySql.Data matches arguments to the procedure's parameters by name, so the
+                // declared parameters are read first and the arguments fill them by position.
+                MySqlCommandBuilder.DeriveParameters(cmd);
+                for (int i = 0; i < args.Length; i++)
+                {
+                    cmd.Parameters[i].Value = args[i] == null ? DBNull.Value : args[i];
+                }
                 result = cmd.ExecuteNonQuery();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The inputs fill the procedure's declared input parameters by position; the outputs are
+        /// returned as strings in the order of outParams.
+        /// </summary>
+        public string[] CallStoreProcedure(string procedureName, object[] inParams, string[] outParams)
+        {
+            string[] result;
+            try
+            {
+                using (MySqlCommand cmd = new MySqlCommand(procedureName, connection))
+                {
+                    if (trans != null) cmd.Transaction = trans;
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    MySqlCommandBuilder.DeriveParameters(cmd);
+                    MySqlParameter[] inputs = cmd.Parameters.Cast<MySqlParameter>().Where(x => x.Direction != ParameterDirection.Output).ToArray();
+                    for (int i = 0; i < inParams.Length; i++)
+                    {
+                        inputs[i].Value = inParams[i] == null ? DBNull.Value : inParams[i];
+                    }
+                    cmd.ExecuteNonQuery();
+                    result = outParams.Select(x => cmd.Parameters["@" + x].Value.ToString()).ToArray();
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(string.Format("调用存储过程【{0}】出错:", procedureName) + ex.ToString());
             }
             return result;
         }
@@ -498,6 +527,70 @@ namespace LANVATIA.Persistent
             return eff;
         }
         #endregion List Object
+
+        #region Reader, Changes and Linq
+        /// <summary>
+        /// Returns one list per column, each holding that column's values as strings in row order.
+        /// </summary>
+        public List<string>[] Query_Reader(string cmd, int columncount)
+        {
+            List<string>[] result = new List<string>[columncount];
+            for (int i = 0; i < columncount; i++)
+            {
+                result[i] = new List<string>();
+            }
+            using (MySqlCommand command = new MySqlCommand(cmd, this.connection))
+            {
+                if (trans != null) command.Transaction = trans;
+                using (MySqlDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        for (int i = 0; i < columncount; i++)
+                        {
+                            result[i].Add(reader[i].ToString());
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The command builder derives the insert, update and delete commands from the select in
+        /// sql; a null change table returns 0.
+        /// </summary>
+        public int Update(DataTable changes, string sql)
+        {
+            if (changes == null) return 0;
+            using (MySqlDataAdapter da = new MySqlDataAdapter(sql, this.connection))
+            {
+                da.MissingSchemaAction = MissingSchemaAction.Add;
+                using (MySqlCommandBuilder cb = new MySqlCommandBuilder(da))
+                {
+                    return da.Update(changes);
+                }
+            }
+        }
+
+        public IList<T> Query<T>(Expression<Func<T, bool>> expression) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Query(expression);
+        }
+
+        public int Update<T>(Expression<Func<T, bool>> expression, Expression<Func<T, T>> updater) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Update(expression, updater);
+        }
+
+        public int Delete<T>(Expression<Func<T, bool>> expression) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Delete(expression);
+        }
+        #endregion Reader, Changes and Linq
 
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.SqlClient;
 using System.Reflection;
 using MySql.Data.MySqlClient;
 using System.Data.OleDb;

@@ -5,9 +5,7 @@ using System.Data.OleDb;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.Remoting;
-using System.Runtime.Remoting.Lifetime;
 using System.Text;
-using IBM.Data.DB2;
 using MySql.Data.MySqlClient;
 
 namespace LANVATIA.Persistent

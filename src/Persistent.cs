@@ -6,8 +6,6 @@ namespace LANVATIA.Persistent
     using System.Data;
     using System.Data.Common;
     using System.Data.OleDb;
-    using System.Data.SqlClient;
-    using IBM.Data.DB2;
     using MySql.Data.MySqlClient;
     using Oracle.ManagedDataAccess.Client;
     using System.Data.SQLite;

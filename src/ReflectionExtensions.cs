@@ -74,7 +74,7 @@ namespace LANVATIA.Persistent
                 {
                     sb.Append("\"");
                     sb.Append(col.ColumnName);
-                    sb.Append(",\"");
+                    sb.Append("\":\"");
                     sb.Append(row[col.ColumnName].ToString());
                     sb.Append("\",");
                 }

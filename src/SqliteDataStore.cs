@@ -61,16 +61,18 @@ namespace LANVATIA.Persistent
 
         /// <summary>
         /// Commit and Rollback need an earlier call to BeginTransaction, because trans stays null
-        /// until then.
+        /// until then. Both clear it again: SQLite refuses a command given a finished transaction.
         /// </summary>
         public void Commit()
         {
             trans.Commit();
+            trans = null;
         }
 
         public void Rollback()
         {
             trans.Rollback();
+            trans = null;
         }
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
@@ -91,12 +93,13 @@ namespace LANVATIA.Persistent
                 // commits or rolls back along with it.
                 if (trans != null)
                     cmd.Transaction = trans;
+                // Unnamed parameters bind by position, so args[0] fills the first '?'.
                 foreach (object p in args)
                 {
                     if (p == null)
-                        cmd.Parameters.AddWithValue("@", DBNull.Value);
+                        cmd.Parameters.AddWithValue(null, DBNull.Value);
                     else
-                        cmd.Parameters.AddWithValue("@", p);
+                        cmd.Parameters.AddWithValue(null, p);
                 }
                 using (var da = new SQLiteDataAdapter(cmd))
                 {
@@ -324,9 +327,9 @@ namespace LANVATIA.Persistent
                 foreach (object p in args)
                 {
                     if (p == null)
-                        cmd.Parameters.AddWithValue("@", DBNull.Value);
+                        cmd.Parameters.AddWithValue(null, DBNull.Value);
                     else
-                        cmd.Parameters.AddWithValue("@", p);
+                        cmd.Parameters.AddWithValue(null, p);
                 }
                 // ExecuteScalar returns the first column of the first row.
                 obj = cmd.ExecuteScalar();
@@ -446,6 +449,95 @@ namespace LANVATIA.Persistent
                 count += persistent.Delete(table, obj);
             }
             return count;
+        }
+
+        /// <summary>
+        /// SQLite has no stored procedures: the provider refuses CommandType.StoredProcedure.
+        /// </summary>
+        public string[] CallStoreProcedure(string procedureName, object[] inParams, string[] outParams)
+        {
+            string[] result;
+            using (var cmd = new SQLiteCommand(procedureName, connection))
+            {
+                if (trans != null)
+                    cmd.Transaction = trans;
+                cmd.CommandType = CommandType.StoredProcedure;
+                foreach (object inParam in inParams)
+                {
+                    cmd.Parameters.AddWithValue(null, inParam == null ? DBNull.Value : inParam);
+                }
+                foreach (string outParam in outParams)
+                {
+                    // Every output is read as text of up to 1000 characters.
+                    var parameter = new SQLiteParameter(outParam, DbType.String, 1000);
+                    parameter.Direction = ParameterDirection.Output;
+                    cmd.Parameters.Add(parameter);
+                }
+                cmd.ExecuteNonQuery();
+                result = cmd.Parameters.Cast<SQLiteParameter>().Where(x => x.Direction == ParameterDirection.Output).Select(x => x.Value.ToString()).ToArray();
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Returns one list per column, each holding that column's values as strings in row order.
+        /// </summary>
+        public List<string>[] Query_Reader(string cmd, int columncount)
+        {
+            List<string>[] result = new List<string>[columncount];
+            for (int i = 0; i < columncount; i++)
+            {
+                result[i] = new List<string>();
+            }
+            using (var command = new SQLiteCommand(cmd, connection))
+            {
+                using (SQLiteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        for (int i = 0; i < columncount; i++)
+                        {
+                            result[i].Add(reader[i].ToString());
+                        }
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The command builder derives the insert, update and delete commands from the select in
+        /// sql; a null change table returns 0.
+        /// </summary>
+        public int Update(DataTable changes, string sql)
+        {
+            if (changes == null) return 0;
+            using (var da = new SQLiteDataAdapter(sql, connection))
+            {
+                da.MissingSchemaAction = MissingSchemaAction.Add;
+                using (var cb = new SQLiteCommandBuilder(da))
+                {
+                    return da.Update(changes);
+                }
+            }
+        }
+
+        public IList<T> Query<T>(Expression<Func<T, bool>> expression) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Query(expression);
+        }
+
+        public int Update<T>(Expression<Func<T, bool>> expression, Expression<Func<T, T>> updater) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Update(expression, updater);
+        }
+
+        public int Delete<T>(Expression<Func<T, bool>> expression) where T : new()
+        {
+            Table<T> table = new Table<T>(this);
+            return table.Delete(expression);
         }
     }
 }

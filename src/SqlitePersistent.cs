@@ -124,7 +124,7 @@ namespace LANVATIA.Persistent
                 }
             }
 
-            return Query(string.Format("select * from {0} {1}", tableName, where), keyValues.ToArray());
+            return Query(string.Format("select * from {0} where {1}", tableName, where), keyValues.ToArray());
         }
 
         public T QuerySingle(string sql)

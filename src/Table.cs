@@ -100,7 +100,7 @@ namespace LANVATIA.Persistent
 		public IList<T> Query(Expression<Func<T,bool>> expression) {
 			this.expression = expression;
 			IList<T> data = new List<T>();
-			string sql = "select * from " + VisitExpression(this.expression);
+			string sql = "select * from " + tableName + " where " + VisitExpression(this.expression);
 			Console.WriteLine(sql);
 			data = db.Query<T>(sql);
 			return data;
@@ -110,7 +110,7 @@ namespace LANVATIA.Persistent
 		{
 			if(isReadonly) return 0;
 			if(string.IsNullOrEmpty(tableName)) throw new Exception(string.Format("The entity class '{0}' Not define Table Attribute",typeof(T).FullName));
-			string predicate = " where ";
+			string predicate = "";
 			string changes = "";
 			MemberInitExpression body =(MemberInitExpression)updater.Body;
 			
@@ -124,7 +124,7 @@ namespace LANVATIA.Persistent
 				                         VisitExpression(((MemberAssignment)mb).Expression));
 			}
 			string sql = string.Format("update {0} set {1} {2}", tableName,
-			                          changes.Remove(changes.Length-1, 1), predicate);
+			                          changes.Remove(changes.Length-2, 2), predicate);
 
 			return db.Execute(sql);			
 		}

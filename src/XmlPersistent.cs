@@ -163,6 +163,14 @@ namespace LANVATIA.Persistent
                 throw new Exception("没有定义主键，不能完成更新操作。");
             }
             Type type = typeof(T);
+            foreach (XmlNode node in SelectByKey(table, obj))
+            {
+                // Every mapped child must exist, as SelectElement reads them.
+                foreach (ColumnInfo info in columns)
+                {
+                    node.SelectSingleNode(info.MapTo).InnerText = Convert.ToString(GetValue(type, info, obj));
+                }
+            }
         }
 
 
@@ -171,6 +179,42 @@ namespace LANVATIA.Persistent
         /// </summary>
         public void Delete(string table, T obj)
         {
+            if (isReadonly)
+            {
+                throw new Exception("没有定义主键，不能完成删除操作。");
+            }
+            foreach (XmlNode node in SelectByKey(table, obj))
+            {
+                node.ParentNode.RemoveChild(node);
+            }
+        }
+
+        /// <summary>
+        /// The elements matched by the xpath whose key children hold the object's key values. The
+        /// document is changed in place; saving it stays with the caller.
+        /// </summary>
+        private List<XmlNode> SelectByKey(string xpath, T obj)
+        {
+            Type type = typeof(T);
+            List<XmlNode> found = new List<XmlNode>();
+            foreach (XmlNode node in doc.SelectNodes(xpath))
+            {
+                bool match = true;
+                foreach (ColumnInfo info in columns)
+                {
+                    if (!info.IsKey) continue;
+                    XmlNode key = node.SelectSingleNode(info.MapTo);
+                    if (key == null || key.InnerText != Convert.ToString(GetValue(type, info, obj))) match = false;
+                }
+                if (match) found.Add(node);
+            }
+            return found;
+        }
+
+        private static object GetValue(Type type, ColumnInfo info, T obj)
+        {
+            BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            return type.InvokeMember(info.Name, flags | (info.Field ? BindingFlags.GetField : BindingFlags.GetProperty), null, obj, null);
         }
         #region 内部类
         class ColumnInfo
