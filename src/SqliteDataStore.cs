@@ -461,7 +461,6 @@ namespace LANVATIA.Persistent
             {
                 if (trans != null)
                     cmd.Transaction = trans;
-                cmd.CommandType = CommandType.StoredProcedure;
                 foreach (object inParam in inParams)
                 {
                     cmd.Parameters.AddWithValue(null, inParam == null ? DBNull.Value : inParam);
@@ -473,6 +472,7 @@ namespace LANVATIA.Persistent
                     parameter.Direction = ParameterDirection.Output;
                     cmd.Parameters.Add(parameter);
                 }
+                cmd.CommandType = CommandType.StoredProcedure;
                 cmd.ExecuteNonQuery();
                 result = cmd.Parameters.Cast<SQLiteParameter>().Where(x => x.Direction == ParameterDirection.Output).Select(x => x.Value.ToString()).ToArray();
             }
