@@ -89,12 +89,12 @@ namespace LANVATIA.Persistent
         }
         #region Linq
         /// <summary>
-        /// Returns a filtered Table&lt;T&gt; bound to this store. No query is run here.
+        /// Returns a Table&lt;T&gt; bound to this store, filtered when an expression is given. No query is run here.
         /// </summary>
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
             Table<T> table = new Table<T>(this);
-            table.Where(expression);
+            if (expression != null) table.Where(expression);
             return table;
         }
         #endregion  Linq

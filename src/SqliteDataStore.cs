@@ -77,7 +77,7 @@ namespace LANVATIA.Persistent
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
             Table<T> q = new Table<T>(this);
-            q.Where(expression);
+            if (expression != null) q.Where(expression);
             return q;
         }
         

@@ -228,7 +228,7 @@ namespace LANVATIA.Persistent
 						string.Format("The binary operator '{0}' is not supported", b.NodeType));
 			}
 			result += VisitExpression(b.Right);
-			return result;
+			return b.NodeType == ExpressionType.OrElse ? "(" + result + ")" : result;
 		}
 		
 		private string VisitExpression(Expression expression)
@@ -315,7 +315,7 @@ namespace LANVATIA.Persistent
 					result = VisitBinaryExpression(expression as BinaryExpression);
 					break;
 				case ExpressionType.Not:
-					result = string.Format(" NOT {0}", VisitExpression(((UnaryExpression)expression).Operand));
+					result = string.Format(" NOT ({0})", VisitExpression(((UnaryExpression)expression).Operand));
 					break;
 				case ExpressionType.Call:
 					result = VisitMethodCall((MethodCallExpression)expression);

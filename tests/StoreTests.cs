@@ -180,6 +180,7 @@ namespace LANVATIA.Persistent.Tests
         {
             Seed();
             Assert.Equal("bob", Names(db.Select<Person>(p => p.Age > 35)));
+            Assert.Equal("ann,bob", Names(db.Select<Person>()));
             Assert.Equal("bob", Names(db.Query<Person>(p => p.Age > 35)));
             Assert.Equal(1, db.Update<Person>(p => p.Id == 1, p => new Person { Age = 50, Name = "anna" }));
             Assert.Equal("anna,bob", Names(db.Query<Person>(p => p.Age >= 45)));

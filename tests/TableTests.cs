@@ -8,7 +8,7 @@ namespace LANVATIA.Persistent.Tests
     /// <summary>Table&lt;T&gt; turns LINQ into SQL; each query runs through a SqliteDataStore in memory.</summary>
     public class TableTests : IDisposable
     {
-        private readonly SqliteDataStore db = new SqliteDataStore("Data Source=:memory:");
+        private readonly IDbContext db = new SqliteDataStore("Data Source=:memory:");
 
         public TableTests()
         {
@@ -42,6 +42,8 @@ namespace LANVATIA.Persistent.Tests
             Assert.Equal("ann,bob", Names(p => p.Age >= 30));
             Assert.Equal("ann", Names(p => p.Age > 25 && p.Age < 40));
             Assert.Equal("bob,cyan", Names(p => p.Age < 25 || p.Age > 40));
+            Assert.Equal("bob", Names(p => (p.Age < 25 || p.Age > 40) && p.Name.StartsWith("b")));
+            Assert.Equal("bob,cyan", Names(p => !(p.Age > 25 && p.Name == "ann")));
             Assert.Equal("ann,cyan", Names(p => !p.Name.StartsWith("b")));
             Assert.Equal("bob", Names(p => p.City == null));
             Assert.Equal("ann,cyan", Names(p => p.City != null));
@@ -64,8 +66,8 @@ namespace LANVATIA.Persistent.Tests
         [Fact]
         public void Ordering_and_first_or_default()
         {
-            Assert.Equal(new[] { "cyan", "ann", "bob" }, db.Select<Person>(p => p.Age > 0).OrderBy(p => p.Age).AsEnumerable().Select(p => p.Name));
-            Assert.Equal(new[] { "bob", "ann", "cyan" }, db.Select<Person>(p => p.Age > 0).OrderByDescending(p => p.Age).AsEnumerable().Select(p => p.Name));
+            Assert.Equal(new[] { "cyan", "ann", "bob" }, db.Select<Person>().OrderBy(p => p.Age).AsEnumerable().Select(p => p.Name));
+            Assert.Equal(new[] { "bob", "ann", "cyan" }, db.Select<Person>().OrderByDescending(p => p.Age).AsEnumerable().Select(p => p.Name));
             Assert.Equal("bob", db.Select<Person>(p => p.Age > 40).FirstOrDefault().Name);
             Assert.Null(db.Select<Person>(p => p.Age > 90).FirstOrDefault());
         }
