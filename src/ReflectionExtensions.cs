@@ -78,8 +78,10 @@ namespace LANVATIA.Persistent
                     sb.Append(row[col.ColumnName].ToString());
                     sb.Append("\",");
                 }
+                if (table.Columns.Count > 0) sb.Remove(sb.Length - 1, 1);
                 sb.Append("},");
             }
+            if (table.Rows.Count > 0) sb.Remove(sb.Length - 1, 1);
             sb.Append("]");
             return sb.ToString();
         }

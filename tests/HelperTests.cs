@@ -157,8 +157,12 @@ namespace LANVATIA.Persistent.Tests
             DataTable table = new DataTable();
             table.Columns.Add("Id");
             table.Columns.Add("Name");
+            Assert.Equal("[]", table.ToJson());
             table.Rows.Add(2, "bobby");
-            Assert.Equal("[{\"Id\":\"2\",\"Name\":\"bobby\",},]", table.ToJson());
+            table.Rows.Add(3, "cy");
+            string json = table.ToJson();
+            Assert.Equal("[{\"Id\":\"2\",\"Name\":\"bobby\"},{\"Id\":\"3\",\"Name\":\"cy\"}]", json);
+            Assert.Equal("cy", System.Text.Json.JsonDocument.Parse(json).RootElement[1].GetProperty("Name").GetString());
         }
     }
 }
