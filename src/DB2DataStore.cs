@@ -35,8 +35,9 @@ namespace LANVATIA.Persistent
         {
             set
             {
-                // Setting this replaces any earlier connection without closing it, and opens the
-                // new one at once.
+                // Setting this closes and replaces any earlier connection, and opens the new one
+                // at once.
+                if (connection != null) connection.Dispose();
                 connection = new DB2Connection(value);
                 connection.Open();
             }
@@ -110,9 +111,10 @@ namespace LANVATIA.Persistent
         /// </summary>
         public void Commit()
         {
-            // Throws if BeginTransaction was not called first. The reference is kept after commit,
-            // so later commands still attach this finished transaction.
+            // Throws if BeginTransaction was not called first. The reference is cleared after
+            // commit, so later commands do not attach this finished transaction.
             trans.Commit();
+            trans = null;
         }
 
         /// <summary>
@@ -121,6 +123,7 @@ namespace LANVATIA.Persistent
         public void Rollback()
         {
             trans.Rollback();
+            trans = null;
         }
 
 
@@ -259,13 +262,16 @@ namespace LANVATIA.Persistent
             {
                 if (trans != null)
                    command.Transaction = trans;
-                foreach (DataColumn pk in pks)
+                // Each row deletes the record with its own key values.
+                foreach (DataRow row in table.Rows)
                 {
-                    // Only the first row's key values are bound, so one call deletes at most the
-                    // rows matching that single key.
-                    command.Parameters.Add(new DB2Parameter(":" + pk.ColumnName, table.Rows[0][pk]));
+                    command.Parameters.Clear();
+                    foreach (DataColumn pk in pks)
+                    {
+                        command.Parameters.Add(new DB2Parameter(":" + pk.ColumnName, row[pk]));
+                    }
+                    count += command.ExecuteNonQuery();
                 }
-                count = command.ExecuteNonQuery();
             }
             return count;
         }
@@ -279,7 +285,7 @@ namespace LANVATIA.Persistent
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
             Table<T> result = new Table<T>(this);
-            result.Where(expression);
+            if (expression != null) result = (Table<T>)result.Where(expression);
             return result;
         }
 
@@ -331,8 +337,7 @@ namespace LANVATIA.Persistent
         {
             IList<T> result = new List<T>();
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            // page and pageSize are not passed on, so the full query result comes back.
-            result = persistent.Query(sql);
+            result = persistent.QueryWithPage(page, pageSize, sql);
             return result;
         }
 
@@ -664,14 +669,18 @@ namespace LANVATIA.Persistent
             }
             using (DB2Command command = new DB2Command(cmd, connection))
             {
-                // This command does not join the current transaction, and the reader is not
-                // disposed here.
-                DB2DataReader reader = command.ExecuteReader();
-                while (reader.Read())
+                // This command joins the current transaction, and the reader is closed before
+                // the lists are returned.
+                if (trans != null)
+                    command.Transaction = trans;
+                using (DB2DataReader reader = command.ExecuteReader())
                 {
-                    for (int i = 0; i < columncount; i++)
+                    while (reader.Read())
                     {
-                        d[i].Add(reader[i].ToString());
+                        for (int i = 0; i < columncount; i++)
+                        {
+                            d[i].Add(reader[i].ToString());
+                        }
                     }
                 }
                 return d;
@@ -692,7 +701,10 @@ namespace LANVATIA.Persistent
             {
                 DB2DataAdapter adp = new DB2DataAdapter(sql, connection);
                 // The adapter's commands come from the select in sql, and the builder builds them
-                // from that select's key; it must select a single table with a key.
+                // from that select's key; it must select a single table with a key. They take the
+                // select command's transaction.
+                if (trans != null)
+                    adp.SelectCommand.Transaction = trans;
                 adp.MissingSchemaAction = MissingSchemaAction.Add;
                 DB2CommandBuilder dcb = new DB2CommandBuilder(adp);
                 dataRowsAffected = adp.Update(changes);

@@ -140,7 +140,7 @@ namespace LANVATIA.Persistent
                     // 5 for an int? member.
                     if (!info.DataType.IsGenericType)
                     {
-                        invokeValue = Convert.ChangeType(value, info.DataType);
+                        invokeValue = info.DataType.IsEnum ? Enum.ToObject(info.DataType, value) : Convert.ChangeType(value, info.DataType);
                     }
                     else
                     {
@@ -149,7 +149,8 @@ namespace LANVATIA.Persistent
                         // set to null or throws for a value type.
                         if (genericType == typeof(Nullable<>))
                         {
-                            invokeValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(info.DataType));
+                            Type underlying = Nullable.GetUnderlyingType(info.DataType);
+                            invokeValue = underlying.IsEnum ? Enum.ToObject(underlying, value) : Convert.ChangeType(value, underlying);
                         }
                     }
                     if (info.Field)
@@ -242,7 +243,7 @@ namespace LANVATIA.Persistent
                 object[] attrs1 = info.GetCustomAttributes(typeof(PersistentAttribute), true) as PersistentAttribute[];
                 // An explicit PersistentAttribute decides both persistence and column name;
                 // Persistent(false) drops the member, and no attribute maps it by its own name
-                // with no key.
+                // with no key, unless it has no setter or is an indexer.
                 if (attrs1.Length > 0)
                 {
                     if (((PersistentAttribute)attrs1[0]).Persistent)
@@ -250,7 +251,7 @@ namespace LANVATIA.Persistent
                         columns.Add(new ColumnInfo(false, info.Name, ((PersistentAttribute)attrs1[0]).MapTo, caption, info.PropertyType,((PersistentAttribute)attrs1[0]).IsKey));  
                     }
                 }
-                else
+                else if (info.CanWrite && info.GetIndexParameters().Length == 0)
                 {
                     columns.Add(new ColumnInfo(false, info.Name, caption, info.PropertyType,false));
                 }

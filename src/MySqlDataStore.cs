@@ -94,7 +94,7 @@ namespace LANVATIA.Persistent
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
             Table<T> table = new Table<T>(this);
-            if (expression != null) table.Where(expression);
+            if (expression != null) table = (Table<T>)table.Where(expression);
             return table;
         }
         #endregion  Linq
@@ -233,14 +233,16 @@ namespace LANVATIA.Persistent
             // Create sqlcommand
             using (MySqlCommand cmd = new MySqlCommand(sql.ToString(), this.connection))
             {
-                // Add Parameters
-                foreach (DataColumn pkeyCol in pkeyCols)
+                // Each row deletes the record with its own key values.
+                foreach (DataRow row in table.Rows)
                 {
-                    // Only the first row's key values are bound, so one call deletes the record
-                    // matching table.Rows[0]. An empty table throws here.
-                    cmd.Parameters.Add(new MySqlParameter("@" + pkeyCol.ColumnName, table.Rows[0][pkeyCol]));
+                    cmd.Parameters.Clear();
+                    foreach (DataColumn pkeyCol in pkeyCols)
+                    {
+                        cmd.Parameters.Add(new MySqlParameter("@" + pkeyCol.ColumnName, row[pkeyCol]));
+                    }
+                    rowEffects += cmd.ExecuteNonQuery();
                 }
-                rowEffects = cmd.ExecuteNonQuery();
             }
             return rowEffects;
         }
@@ -274,14 +276,11 @@ namespace LANVATIA.Persistent
             return lst;
         }
 
-        /// <summary>
-        /// Page and pageSize are not passed on; the SQL runs unchanged.
-        /// </summary>
         public IList<T> QueryWithPage<T>(int page, int pageSize, string sql) where T : new()
         {
             IList<T> lst = new List<T>();
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            lst = db.Query(sql);
+            lst = db.QueryWithPage(page, pageSize, sql);
             return lst;
         }
 

@@ -70,6 +70,7 @@ namespace LANVATIA.Persistent
 
         public T QuerySingleWithWhere(string whereClause)
         {
+            if (string.IsNullOrEmpty(tableName)) throw new Exception(string.Format("The class '{0}' not define Table Attribute", typeof(T).FullName));
             var tmp = string.Format("select * from {0} ", tableName);
 
             if (!string.IsNullOrEmpty(whereClause))
@@ -94,12 +95,12 @@ namespace LANVATIA.Persistent
                     Object value;
                     if (ci.Field)
                     {
-                        value = t.InvokeMember(ci.Name, BindingFlags.DeclaredOnly |
+                        value = t.InvokeMember(ci.Name,
                          BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetField, null, obj, null);
                     }
                     else
                     {
-                        value = t.InvokeMember(ci.Name, BindingFlags.DeclaredOnly |
+                        value = t.InvokeMember(ci.Name,
                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty, null, obj, null);
                     }
                     if (ci.IsKey)
@@ -164,14 +165,15 @@ namespace LANVATIA.Persistent
                             Object v = null;
                             if (!ci.DataType.IsGenericType)
                             {
-                                v = Convert.ChangeType(value, ci.DataType);
+                                v = ci.DataType.IsEnum ? Enum.ToObject(ci.DataType, value) : Convert.ChangeType(value, ci.DataType);
                             }
                             else
                             {
                                 Type gType = ci.DataType.GetGenericTypeDefinition();
                                 if (gType == typeof(Nullable<>))
                                 {
-                                    v = Convert.ChangeType(value, Nullable.GetUnderlyingType(ci.DataType));
+                                    Type uType = Nullable.GetUnderlyingType(ci.DataType);
+                                    v = uType.IsEnum ? Enum.ToObject(uType, value) : Convert.ChangeType(value, uType);
                                 }
                             }
                             if (ci.Field)
@@ -200,7 +202,7 @@ namespace LANVATIA.Persistent
         public List<T> QueryWithPage(int page, int pageSize, string sql)
         {
             int low = page * pageSize;
-            var sql1 = string.Format("select * from {0} limit {1}, {2}", sql, low, pageSize);
+            var sql1 = string.Format("select * from ({0}) t limit {1}, {2}", sql, low, pageSize);
             return Query(sql1);
         }
 
@@ -230,14 +232,15 @@ namespace LANVATIA.Persistent
                             Object v = null;
                             if (!ci.DataType.IsGenericType)
                             {
-                                v = Convert.ChangeType(value, ci.DataType);
+                                v = ci.DataType.IsEnum ? Enum.ToObject(ci.DataType, value) : Convert.ChangeType(value, ci.DataType);
                             }
                             else
                             {
                                 Type gType = ci.DataType.GetGenericTypeDefinition();
                                 if (gType == typeof(Nullable<>))
                                 {
-                                    v = Convert.ChangeType(value, Nullable.GetUnderlyingType(ci.DataType));
+                                    Type uType = Nullable.GetUnderlyingType(ci.DataType);
+                                    v = uType.IsEnum ? Enum.ToObject(uType, value) : Convert.ChangeType(value, uType);
                                 }
                             }
                             if (ci.Field)
@@ -399,6 +402,8 @@ namespace LANVATIA.Persistent
                         }
                     }
                 }
+                // Only key columns are mapped: there is nothing to set.
+                if (values.Length == 0) return result;
                 cmd.CommandText = string.Format("update {0} set {1} where {2}", table, values.Remove(values.Length - 1, 1), condition);
                 result += cmd.ExecuteNonQuery();
             }

@@ -67,10 +67,11 @@ namespace LANVATIA.Persistent
 
         public string ConnectionString
         {
-            // Assigning a new connection string replaces the current connection and opens the new
-            // one.
+            // Assigning a new connection string closes the current connection, replaces it and
+            // opens the new one.
             set
             {
+                if (connection != null) connection.Dispose();
                 connection = new OleDbConnection(value);
                 connection.Open();
             }
@@ -248,12 +249,16 @@ namespace LANVATIA.Persistent
             using (OleDbCommand cmd = new OleDbCommand(commandBuilder.ToString(), connection))
             {
                 if (trans != null) cmd.Transaction = trans;
-                foreach (DataColumn column in pks)
+                // Each row deletes the record with its own key values.
+                foreach (DataRow row in table.Rows)
                 {
-                    cmd.Parameters.Add(new OleDbParameter(column.ColumnName, table.Rows[0][column]));
+                    cmd.Parameters.Clear();
+                    foreach (DataColumn column in pks)
+                    {
+                        cmd.Parameters.Add(new OleDbParameter(column.ColumnName, row[column]));
+                    }
+                    affectedRows += cmd.ExecuteNonQuery();
                 }
-
-                affectedRows = cmd.ExecuteNonQuery();
             }
 
             return affectedRows;
@@ -266,7 +271,7 @@ namespace LANVATIA.Persistent
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T:new()
         {
             Table<T> table = new Table<T>(this);
-            if (expression != null) table.Where<T>(expression);
+            if (expression != null) table = (Table<T>)table.Where<T>(expression);
             return table;
         }
         #endregion
@@ -299,7 +304,7 @@ namespace LANVATIA.Persistent
         {
             IList<T> data = new List<T>();
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.Query(sql);
+            data = pst.QueryWithPage(page, pageSize, sql);
             return data;
         }
 
@@ -529,12 +534,15 @@ namespace LANVATIA.Persistent
             }
             using (OleDbCommand _cmd = new OleDbCommand(cmd, connection))
             {
-                OleDbDataReader dbReader = _cmd.ExecuteReader();
-                while (dbReader.Read())
+                if (trans != null) _cmd.Transaction = trans;
+                using (OleDbDataReader dbReader = _cmd.ExecuteReader())
                 {
-                    for (int i = 0; i < columncount; i++)
+                    while (dbReader.Read())
                     {
-                        result[i].Add(dbReader[i].ToString());
+                        for (int i = 0; i < columncount; i++)
+                        {
+                            result[i].Add(dbReader[i].ToString());
+                        }
                     }
                 }
                 return result;
@@ -548,6 +556,8 @@ namespace LANVATIA.Persistent
         {
             if (changes == null) return 0;
             OleDbDataAdapter dataAdapter = new OleDbDataAdapter(sql, connection);
+            // The generated commands take the select command's transaction.
+            if (trans != null) dataAdapter.SelectCommand.Transaction = trans;
             // MissingSchemaAction.Add lets the adapter add columns that are missing from the
             // change table's schema.
             dataAdapter.MissingSchemaAction = MissingSchemaAction.Add;

@@ -100,10 +100,11 @@ namespace LANVATIA.Persistent
          {
              set
              {
-                 // Setting this replaces the connection field without closing the previous one,
-                 // and the new connection is opened at once.
+                 // Setting this closes the previous connection, replaces it, and the new
+                 // connection is opened at once.
                  value = checkConnectStringDefault(value);
                  connectionStr = value;
+                 if (connection != null) connection.Dispose();
                  connection = new OracleConnection(value);
                  connection.Open();
              }
@@ -355,6 +356,8 @@ namespace LANVATIA.Persistent
                  {
                      foreach (DataRow row in table.Rows)
                      {
+                         // A deleted row's current values cannot be read, so it is skipped.
+                         if (row.RowState == DataRowState.Deleted) continue;
                          cmd.Parameters.Clear();
                          // All columns are bound, key and non-key, because the SQL names each of
                          // them exactly once.
@@ -410,9 +413,9 @@ namespace LANVATIA.Persistent
                      foreach (DataRow row in table.Rows)
                      {
                          cmd.Parameters.Clear();
-                         // Every column of the row is bound, including non-key columns that the
-                         // DELETE text does not name.
-                         foreach (DataColumn column in table.Columns)
+                         // Only the key columns are bound: with binding by name, a parameter that the
+                         // DELETE text does not name is refused.
+                         foreach (DataColumn column in pk)
                          {
                              cmd.Parameters.Add(column.ColumnName.Replace("\"", ""), row[column.ColumnName]);
                          }
@@ -460,16 +463,19 @@ namespace LANVATIA.Persistent
                 // A null change set is a no-op that returns 0 rows.
                 if (changes == null) return 0;
 
-                 OracleDataAdapter adapter = new OracleDataAdapter(sql, connection);
-                 adapter.MissingSchemaAction = MissingSchemaAction.Add;
-                 // The command builder attaches itself to the adapter and derives INSERT, UPDATE
-                 // and DELETE statements from the select in sql. This needs that select to return
-                 // a primary key or unique column.
-                 OracleCommandBuilder builder = new OracleCommandBuilder(adapter);
-
-                 // Only rows whose RowState is not Unchanged are written, and the adapter calls
-                 // AcceptChanges on them afterwards.
-                 return adapter.Update(changes);
+                 using (OracleDataAdapter adapter = new OracleDataAdapter(sql, connection))
+                 {
+                     adapter.MissingSchemaAction = MissingSchemaAction.Add;
+                     // The command builder attaches itself to the adapter and derives INSERT, UPDATE
+                     // and DELETE statements from the select in sql. This needs that select to return
+                     // a primary key or unique column.
+                     using (OracleCommandBuilder builder = new OracleCommandBuilder(adapter))
+                     {
+                         // Only rows whose RowState is not Unchanged are written, and the adapter calls
+                         // AcceptChanges on them afterwards.
+                         return adapter.Update(changes);
+                     }
+                 }
             }
             catch (Exception ex)
             {
@@ -514,7 +520,7 @@ namespace LANVATIA.Persistent
             {
                  Table<T> table = new Table<T>(this);
                  if (expression != null)
-                     table.Where(expression);
+                     table = (Table<T>)table.Where(expression);
                  return table;
             }
             catch (Exception ex)
@@ -579,7 +585,7 @@ namespace LANVATIA.Persistent
                  sql = ReplaceParameters(sql);
                  IList<T> result = new List<T>();
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.Query(sql);
+                 result = p.QueryWithPage(page, pageSize, sql);
                  return result;
             }
             catch (Exception ex)

@@ -134,13 +134,13 @@ namespace LANVATIA.Persistent
                     if (col.Field)
                     {
                         val = t.InvokeMember(col.Name, BindingFlags.Public | BindingFlags.NonPublic
-                            | BindingFlags.Instance | BindingFlags.GetField | BindingFlags.DeclaredOnly,
+                            | BindingFlags.Instance | BindingFlags.GetField,
                             null, obj, null);
                     }
                     else
                     {
                         val = t.InvokeMember(col.Name, BindingFlags.Public | BindingFlags.NonPublic
-                            | BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.DeclaredOnly,
+                            | BindingFlags.Instance | BindingFlags.GetProperty,
                             null, obj, null);
                     }
 
@@ -263,7 +263,7 @@ namespace LANVATIA.Persistent
             int rowIndexStart = page * pageSize;
             int rowIndexEnd = rowIndexStart + pageSize;
             string sqlWithPage = string.Format(
-                "select * from {0} where rownum >= {1} and rownum < {2}", sql, rowIndexStart, rowIndexEnd);
+                "select * from (select t.*, rownum rn from ({0}) t where rownum <= {2}) where rn > {1}", sql, rowIndexStart, rowIndexEnd);
             return Query(sqlWithPage);
         }
 
@@ -559,6 +559,8 @@ namespace LANVATIA.Persistent
                     cmd.Parameters.AddWithValue("?", keyValue ?? DBNull.Value);
                 }
 
+                // Only key columns are mapped: there is nothing to set.
+                if (setString.Length == 0) return result;
                 cmd.CommandText = string.Format("update {0} set {1} where {2}",
                     table, setString.Remove(setString.Length - 1, 1), strKeys);
 

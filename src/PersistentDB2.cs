@@ -147,18 +147,18 @@ namespace LANVATIA.Persistent
                     object o;
                     if (col.Field)
                     {
-                        o = type.InvokeMember(col.Name, BindingFlags.DeclaredOnly |
+                        o = type.InvokeMember(col.Name,
                             BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetField, null, obj, null);
                     }
                     else
                     {
-                        o = type.InvokeMember(col.Name, BindingFlags.DeclaredOnly |
+                        o = type.InvokeMember(col.Name,
                                   BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, obj, null);
                     }
                     if (col.IsKey)
                     {
                         ws = ws + " and " + col.MapTo + "=?";
-                        keyValues.Add(o.ToString());
+                        keyValues.Add(o);
                     }
                 }
                 catch (Exception ex)
@@ -245,7 +245,7 @@ namespace LANVATIA.Persistent
         {
 	        int start = page * pageSize;
             int end = start + pageSize;
-            string newSql = string.Format("select * from {0} where rownum >= {1} and rownum < {2}", sql, start, end);
+            string newSql = string.Format("select * from (select t.*, rownum rn from ({0}) t where rownum <= {2}) where rn > {1}", sql, start, end);
 	        return Query(newSql);
         }
         public List<T> Query(string sql)
@@ -442,7 +442,7 @@ namespace LANVATIA.Persistent
                     if (col.IsKey)
                     {
                         s3 = s3 + " and " + col.MapTo + "=?";
-                        keyValues.Add(new KeyValuePair<string, object>(col.Name, value.ToString()));
+                        keyValues.Add(new KeyValuePair<string, object>(col.Name, value));
                     }
                     else
                     {
@@ -461,6 +461,8 @@ namespace LANVATIA.Persistent
                 {
                     cmd.Parameters.Add(key.Key, key.Value);
                 }
+                // Only key columns are mapped: there is nothing to set.
+                if (s1.Length == 0) return result;
                 cmd.CommandText = string.Format("update {0} set {1} where {2}", table, s1.Remove(s1.Length - 1, 1), s3);
                 result += cmd.ExecuteNonQuery();
             }
@@ -520,7 +522,7 @@ namespace LANVATIA.Persistent
                 if (col.IsKey)
                 {
                        s3 = s3 + " and " + col.MapTo + "=?";
-                       keyValues.Add(new KeyValuePair<string, object>(col.Name, value.ToString()));
+                       keyValues.Add(new KeyValuePair<string, object>(col.Name, value));
                 }
             }
             string sql = string.Format("delete from {0} where {1}", table, s3);

@@ -131,15 +131,13 @@ namespace LANVATIA.Persistent
                     if (c.Field)
                     {
                         objValue = objType.InvokeMember(c.Name,
-                            System.Reflection.BindingFlags.DeclaredOnly
-                            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
+                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
                             | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetField, null, obj, null);
                     }
                     else
                     {
                         objValue = objType.InvokeMember(c.Name,
-                            System.Reflection.BindingFlags.DeclaredOnly
-                            | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
+                            System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic
                             | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null, obj, null);
                     }
                     if (c.IsKey)
@@ -268,7 +266,7 @@ namespace LANVATIA.Persistent
         {
             int start = (page) * pageSize;
             int end = start + pageSize;
-            string p_sql = string.Format(@"select * from (select t.*, rownum rn from {0} t where rownum <= {2}) where rn > {1}", sql, start, end);
+            string p_sql = string.Format(@"select * from (select t.*, rownum rn from ({0}) t where rownum <= {2}) where rn > {1}", sql, start, end);
             return Query(p_sql);
         }
 
@@ -572,6 +570,8 @@ namespace LANVATIA.Persistent
                     sqlCommand.Parameters.Add(keyParameter);
                 }
 
+                // Only key columns are mapped: there is nothing to set.
+                if (setClause.Length == 0) return result;
                 sqlCommand.CommandText = string.Format("update {0} set {1} where {2}", table, setClause.Remove(setClause.Length - 1, 1), whereClause);
 
                 result += sqlCommand.ExecuteNonQuery();

@@ -318,7 +318,8 @@ namespace LANVATIA.Persistent
                         }
                     }
                 }
-                if (!isNew)
+                // A property with no setter cannot take a column's value, so it is not mapped.
+                if (!isNew && info.CanWrite)
                 {//非特性，数据键值
                     columns.Add(new ColumnInfo(false, info.Name, info.PropertyType, false));
                 }

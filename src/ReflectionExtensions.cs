@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Reflection;
 using System.Text;
+using System.Web;
 
 namespace LANVATIA.Persistent
 {
@@ -75,7 +76,7 @@ namespace LANVATIA.Persistent
                     sb.Append("\"");
                     sb.Append(col.ColumnName);
                     sb.Append("\":\"");
-                    sb.Append(row[col.ColumnName].ToString());
+                    sb.Append(HttpUtility.JavaScriptStringEncode(row[col.ColumnName].ToString()));
                     sb.Append("\",");
                 }
                 if (table.Columns.Count > 0) sb.Remove(sb.Length - 1, 1);

@@ -155,7 +155,7 @@ namespace LANVATIA.Persistent
                     continue;
 
 
-                if (c.DataType == typeof(DateTime))
+                if (c.DataType == typeof(DateTime) || c.DataType == typeof(DateTime?))
                 {
                     if ((DateTime)itemValue == DateTime.MinValue)
                         continue;

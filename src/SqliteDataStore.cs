@@ -77,7 +77,7 @@ namespace LANVATIA.Persistent
         public Table<T> Select<T>(Expression<Func<T, bool>> expression) where T : new()
         {
             Table<T> q = new Table<T>(this);
-            if (expression != null) q.Where(expression);
+            if (expression != null) q = (Table<T>)q.Where(expression);
             return q;
         }
         
@@ -199,11 +199,16 @@ namespace LANVATIA.Persistent
             }
             using (var cmd = new SQLiteCommand(sqlBuilder.ToString(), connection))
             {
-                foreach (var key in primaryKeys)
+                // Each row deletes the record with its own key values.
+                foreach (DataRow row in table.Rows)
                 {
-                    cmd.Parameters.Add(new SQLiteParameter("@" + key.ColumnName, table.Rows[0][key]));
+                    cmd.Parameters.Clear();
+                    foreach (var key in primaryKeys)
+                    {
+                        cmd.Parameters.Add(new SQLiteParameter("@" + key.ColumnName, row[key]));
+                    }
+                    rows += cmd.ExecuteNonQuery();
                 }
-                rows = cmd.ExecuteNonQuery();
             }
             return rows;
         }
@@ -236,7 +241,7 @@ namespace LANVATIA.Persistent
         {
             IList<T> objs = new List<T>();
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            objs = persistent.Query(sql);
+            objs = persistent.QueryWithPage(page, pageSize, sql);
             return objs;
         }
 

@@ -103,12 +103,12 @@ namespace LANVATIA.Persistent
                     object objValue;
                     if (ci.Field)
                     {
-                        objValue = t.InvokeMember(ci.Name, BindingFlags.GetField | BindingFlags.DeclaredOnly
+                        objValue = t.InvokeMember(ci.Name, BindingFlags.GetField
                                  | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, obj, null);
                     }
                     else
                     {
-                        objValue = t.InvokeMember(ci.Name, BindingFlags.GetProperty | BindingFlags.DeclaredOnly
+                        objValue = t.InvokeMember(ci.Name, BindingFlags.GetProperty
                                      | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, obj, null);
                     }
                     if (ci.IsKey)
@@ -220,7 +220,7 @@ namespace LANVATIA.Persistent
         {
             int startRow = page * pageSize;
             int endRow = startRow + pageSize;
-            string strSql = string.Format("select * from {0} where rownum >= {1} and rownum < {2}", sql, startRow, endRow);
+            string strSql = string.Format("select * from ({0}) limit {1}, {2}", sql, startRow, endRow - startRow);
             return Query( strSql);
         }
 
@@ -439,6 +439,8 @@ namespace LANVATIA.Persistent
                     }
                 }
 
+                // Only key columns are mapped: there is nothing to set.
+                if (fieldParms.Length == 0) return ret;
                 command.CommandText = string.Format("update {0} set {1} where {2}"
                                         , table
                                         , fieldParms.Remove(fieldParms.Length - 1, 1)

@@ -3,6 +3,7 @@ namespace LANVATIA.Persistent
 	using System;
 	using System.Collections.Generic;
 	using System.Data;
+	using System.Globalization;
 	using System.Linq.Expressions;
 	using System.Linq;
 	using System.Runtime.CompilerServices;
@@ -57,7 +58,6 @@ namespace LANVATIA.Persistent
 			IList<T> data = new List<T>();
 			string sql = "select * from " + VisitExpression(expression);
 			data = db.Query<T>(sql);
-			expression = Expression.Constant(this);
 			return data.GetEnumerator();
 		}
 
@@ -67,16 +67,15 @@ namespace LANVATIA.Persistent
 		}
 
 		/* IQueryProvider members */
+		/* Each query is a table of its own, so a later query from the same table leaves it as it is. */
 		public IQueryable CreateQuery(Expression expression)
 		{
-			this.expression = expression;
-			return this;
+			return new Table<T>(db) { expression = expression };
 		}
 
 		public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
 		{
-			this.expression = expression;
-			IQueryable<TElement> q = this as IQueryable<TElement>;
+			IQueryable<TElement> q = new Table<T>(db) { expression = expression } as IQueryable<TElement>;
 			if (q == null)
 				throw new NotSupportedException(
 						string.Format("The return type '{0}' is not supported", typeof(TElement).FullName));
@@ -90,17 +89,21 @@ namespace LANVATIA.Persistent
 
 		public TResult Execute<TResult>(Expression expression)
 		{
-			string sql = "select * from " + VisitExpression(expression);
+			string method = ((MethodCallExpression)expression).Method.Name;
+			string sql = (method == "Max" ? "select " : "select * from ") + VisitExpression(expression);
 			Console.WriteLine(sql);
+			// Max reads its one value; Count and Any count the rows; the rest take the first row.
+			if (method == "Max") return (TResult) Convert.ChangeType(db.QueryScalar(sql), typeof(TResult));
 			IList<T> data = db.Query<T>(sql);
+			if (method == "Count") return (TResult)(object) data.Count;
+			if (method == "Any") return (TResult)(object) (data.Count > 0);
 			if (data.Count > 0) return (TResult) Convert.ChangeType(data[0], typeof(TResult));
 			else return default(TResult);
 		}
 		
 		public IList<T> Query(Expression<Func<T,bool>> expression) {
-			this.expression = expression;
 			IList<T> data = new List<T>();
-			string sql = "select * from " + tableName + " where " + VisitExpression(this.expression);
+			string sql = "select * from " + tableName + " where " + VisitExpression(expression);
 			Console.WriteLine(sql);
 			data = db.Query<T>(sql);
 			return data;
@@ -185,13 +188,23 @@ namespace LANVATIA.Persistent
 
 		protected bool IsNullConstant(Expression exp)
 		{
-			return (exp.NodeType == ExpressionType.Constant && ((ConstantExpression)exp).Value == null);
+			return (exp.NodeType == ExpressionType.Constant && ((ConstantExpression)exp).Value == null)
+				|| (exp.NodeType == ExpressionType.MemberAccess && VisitExpression(exp) == " NULL ");
 		}
 
 		private static string EscapeLiteral(object value)
 		{
 			string text = Convert.ToString(value);
 			return text.Replace("'", "''");
+		}
+
+		/* A captured or computed value: text and dates quoted, numbers in the invariant culture, null as NULL. */
+		private static string Literal(object value)
+		{
+			if (value == null) return " NULL ";
+			if (value is string) return string.Format("'{0}'", EscapeLiteral(value));
+			if (value is DateTime) return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
+			return Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
 		private string VisitBinaryExpression(BinaryExpression b)
@@ -263,8 +276,7 @@ namespace LANVATIA.Persistent
 						                                                null,
 						                                                container, null);
 						
-						if(value.GetType() == typeof(string)) result += string.Format ("'{0}'", EscapeLiteral(value));
-						else result += value.ToString();
+						result += Literal(value);
 					}
 					else if (mber.Expression.NodeType == ExpressionType.Constant)
 					{
@@ -276,8 +288,7 @@ namespace LANVATIA.Persistent
 						                                                | BindingFlags.DeclaredOnly,
 						                                                null, container, null);
 						
-						if(value.GetType() == typeof(string)) result += string.Format ("'{0}'", EscapeLiteral(value));
-						else result += value.ToString();
+						result += Literal(value);
 					}
 					else if (mber.Expression.NodeType == ExpressionType.Call)
 					{
@@ -288,8 +299,7 @@ namespace LANVATIA.Persistent
 						                                                | BindingFlags.NonPublic
 						                                                | BindingFlags.DeclaredOnly,
 						                                                null, container, null);
-						if(value.GetType() == typeof(string)) result += string.Format ("'{0}'", EscapeLiteral(value));
-						else result += value.ToString();
+						result += Literal(value);
 					}
 					break;
 				case ExpressionType.Constant:
@@ -372,8 +382,8 @@ namespace LANVATIA.Persistent
 				Expression exp = expression.Arguments[0];
 				result = string.Format(" ({0} IS NULL OR {0} = '') ", VisitExpression(exp));
 			} else {
-				result = VisitExpression(expression.Arguments[0]);
 				if (expression.Method.DeclaringType == typeof(Queryable)) {
+					result = VisitExpression(expression.Arguments[0]);
 					if (expression.Method.Name == "Where") {
 						result = result + " where " + VisitExpression(((UnaryExpression)expression.Arguments[1]).Operand);
 					}
@@ -387,13 +397,18 @@ namespace LANVATIA.Persistent
 					}
 					else if (expression.Method.Name == "Max")
 					{
-						result = result + " max( " + VisitExpression(expression.Arguments[0]) + ")";
+						result = " max( " + VisitExpression(((UnaryExpression)expression.Arguments[1]).Operand) + ") from " + result;
+					}
+					else if (expression.Arguments.Count == 2 && new[] { "First", "FirstOrDefault", "Single", "SingleOrDefault", "Any", "Count" }.Contains(expression.Method.Name))
+					{
+						MethodCallExpression source = expression.Arguments[0] as MethodCallExpression;
+						result += (source != null && source.Method.Name == "Where" ? " and " : " where ")
+							+ VisitExpression(((UnaryExpression)expression.Arguments[1]).Operand);
 					}
 				}
 				else {
 					object value = Expression.Lambda(expression).Compile().DynamicInvoke();
-					if(value.GetType() == typeof(string)) result += string.Format ("'{0}'", EscapeLiteral(value));
-					else result += value.ToString();
+					result += Literal(value);
 				}
 			}
 			return result;

@@ -112,8 +112,7 @@ namespace LANVATIA.Persistent
 					                         BindingFlags.GetField | 
 					                         BindingFlags.Instance |
 					                         BindingFlags.NonPublic |
-					                         BindingFlags.Public |
-					                         BindingFlags.DeclaredOnly,
+					                         BindingFlags.Public,
 					                         null, obj, null);
 				}
 				else {
@@ -121,13 +120,15 @@ namespace LANVATIA.Persistent
 					                         BindingFlags.GetProperty|
 					                         BindingFlags.Instance |
 					                         BindingFlags.NonPublic |
-					                         BindingFlags.Public |
-					                         BindingFlags.DeclaredOnly,
+					                         BindingFlags.Public,
 					                         null,
 					                         obj ,null
 					                        );			
 				}
-				if(col.IsKey) {
+				if(col.IsKey && miValue == null) {
+					where += " and " + col.MapTo + " is null";
+				}
+				else if(col.IsKey) {
 					where += " and " + col.MapTo + "='" + miValue.ToString().Replace("'", "''") + "'";
 				}
 			}

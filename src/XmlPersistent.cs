@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Xml;
 
@@ -49,37 +50,37 @@ namespace LANVATIA.Persistent
                 list.Add(obj);
                 foreach (ColumnInfo info in columns)
                 {
-                    // Every mapped column must exist as a child element of the matched node. A
-                    // missing child makes SelectSingleNode return null, and reading InnerText then
-                    // throws.
+                    // Each mapped column is read from a child element of the matched node. A
+                    // member whose child is missing keeps the value new T() gave it.
                     XmlNode value = node.SelectSingleNode(info.MapTo);
+                    if (value == null) continue;
                     //处理可为null类型的数据
                     object obj2 = value.InnerText;
+                    Type dataType = Nullable.GetUnderlyingType(info.DataType) ?? info.DataType;
 
-                    // Conversion uses Convert.ChangeType, so nullable member types cannot be
-                    // converted here.
+                    // Conversion uses Convert.ChangeType to the member type, or to the type a
+                    // nullable member wraps, and reads numbers and dates in the invariant culture.
                     if (!string.IsNullOrEmpty(value.InnerText))
                     {
-                        obj2 = Convert.ChangeType(value.InnerText, info.DataType);
+                        obj2 = Convert.ChangeType(value.InnerText, dataType, CultureInfo.InvariantCulture);
                     }
                     else
                     {
                         // An empty element becomes "0" converted to the member type, so an empty
-                        // int element reads as 0. Empty text stays "" for string members.
+                        // int element reads as 0, and null for a nullable member. Empty text stays
+                        // "" for string members.
                         if (info.DataType != typeof(string))
                         {
-                            obj2 = Convert.ChangeType("0", info.DataType);
+                            obj2 = dataType == info.DataType ? Convert.ChangeType("0", info.DataType) : null;
                         }
                     }
                     if (info.Field)
                     {
-                        // With DeclaredOnly, members inherited from a base type cannot be set,
-                        // even though GetMemberInfo lists them.
-                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
                     }
                     else
                     {
-                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
                     }
                 }
             }
@@ -101,16 +102,23 @@ namespace LANVATIA.Persistent
                 foreach (ColumnInfo info in columns)
                 {
                     // Each mapped column is read from an attribute named MapTo on the node. A
-                    // missing attribute throws, and empty text is passed directly to ChangeType.
+                    // member whose attribute is missing keeps the value new T() gave it, and empty
+                    // text reads as an empty element does.
                     XmlNode value = node.SelectSingleNode("@" + info.MapTo);
-                    object obj2 = Convert.ChangeType(value.InnerText, info.DataType);
+                    if (value == null) continue;
+                    Type dataType = Nullable.GetUnderlyingType(info.DataType) ?? info.DataType;
+                    object obj2 = value.InnerText;
+                    if (!string.IsNullOrEmpty(value.InnerText))
+                        obj2 = Convert.ChangeType(value.InnerText, dataType, CultureInfo.InvariantCulture);
+                    else if (info.DataType != typeof(string))
+                        obj2 = dataType == info.DataType ? Convert.ChangeType("0", info.DataType) : null;
                     if (info.Field)
                     {
-                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
                     }
                     else
                     {
-                        type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
                     }
                 }
             }
@@ -132,15 +140,15 @@ namespace LANVATIA.Persistent
                 object value;
                 if (info.Field)
                 {
-                    value = type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetField, null, obj, null);
+                    value = type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetField, null, obj, null);
                 }
                 else
                 {
-                    value = type.InvokeMember(info.Name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty, null, obj, null);
+                    value = type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.GetProperty, null, obj, null);
                 }
-                // Child elements are named after the member Name, not MapTo. A null value produces
-                // an empty element.
-                System.Xml.Linq.XElement eles = new System.Xml.Linq.XElement(info.Name, value);
+                // Child elements are named after MapTo, as SelectElement reads them. A null value
+                // produces an empty element.
+                System.Xml.Linq.XElement eles = new System.Xml.Linq.XElement(info.MapTo, value);
                 ele.Add(eles);
             }
             doc.Add(ele);
@@ -165,7 +173,7 @@ namespace LANVATIA.Persistent
             Type type = typeof(T);
             foreach (XmlNode node in SelectByKey(table, obj))
             {
-                // Every mapped child must exist, as SelectElement reads them.
+                // Every mapped child must exist.
                 foreach (ColumnInfo info in columns)
                 {
                     node.SelectSingleNode(info.MapTo).InnerText = Convert.ToString(GetValue(type, info, obj));
@@ -302,7 +310,8 @@ namespace LANVATIA.Persistent
                         }
                     }
                 }
-                if (!isNew)
+                // A property with no setter cannot take a value read back, so it is not mapped.
+                if (!isNew && info.CanWrite)
                 {//非特性，数据键值
                     columns.Add(new ColumnInfo(false, info.Name, info.PropertyType, false));
                 }

@@ -83,9 +83,17 @@ namespace System.Data.OleDb
 
         public OleDbDataReader ExecuteReader() => new OleDbDataReader(Read());
 
+        /// <summary>As in OLE DB, a connection with a pending local transaction runs only commands given that transaction.</summary>
+        internal void CheckTransaction()
+        {
+            if (Inner.Transaction == null && connection != null && !connection.Inner.AutoCommit)
+                throw new InvalidOperationException("The command needs the transaction pending on its connection.");
+        }
+
         /// <summary>Each input fills the next "?" whatever its name: SQLite binds unnamed parameters by position.</summary>
         protected override void Bind()
         {
+            CheckTransaction();
             Inner.Parameters.Clear();
             foreach (OleDbParameter parameter in Parameters)
             {
@@ -105,10 +113,20 @@ namespace System.Data.OleDb
     {
         public OleDbDataAdapter(OleDbCommand selectCommand) : base(new SQLiteDataAdapter(selectCommand.Inner))
         {
+            SelectCommand = selectCommand;
         }
 
-        public OleDbDataAdapter(string sql, OleDbConnection connection) : base(new SQLiteDataAdapter(sql, connection.Inner))
+        public OleDbDataAdapter(string sql, OleDbConnection connection) : this(new OleDbCommand(sql, connection))
         {
+        }
+
+        public OleDbCommand SelectCommand { get; }
+
+        /// <summary>The command builder reads the select's schema first, so the select needs the pending transaction too.</summary>
+        public new int Update(DataTable table)
+        {
+            SelectCommand.CheckTransaction();
+            return base.Update(table);
         }
 
         public bool AcceptChangesDuringFill

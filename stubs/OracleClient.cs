@@ -99,6 +99,8 @@ namespace Oracle.ManagedDataAccess.Client
             List<OracleParameter> inputs = Parameters.Where(x => x.Direction != ParameterDirection.Output).ToList();
             List<string> markers = Marker.Matches(CommandText).Where(m => m.Groups[1].Success)
                 .Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (BindByName && inputs.Any(x => !markers.Contains(x.ParameterName.TrimStart(':'), StringComparer.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("ORA-01036: illegal variable name/number");
             for (int i = 0; i < markers.Count; i++)
             {
                 OracleParameter parameter = BindByName
@@ -116,14 +118,16 @@ namespace Oracle.ManagedDataAccess.Client
         }
     }
 
-    public class OracleDataAdapter : HandOnAdapter
+    public class OracleDataAdapter : HandOnAdapter, IDisposable
     {
         public OracleDataAdapter(string sql, OracleConnection connection) : base(new SQLiteDataAdapter(sql, connection.Inner))
         {
         }
+
+        public void Dispose() => Inner.Dispose();
     }
 
-    public class OracleCommandBuilder
+    public class OracleCommandBuilder : IDisposable
     {
         private readonly SQLiteCommandBuilder inner;
 
@@ -131,5 +135,7 @@ namespace Oracle.ManagedDataAccess.Client
         {
             inner = new SQLiteCommandBuilder(adapter.Inner);
         }
+
+        public void Dispose() => inner.Dispose();
     }
 }

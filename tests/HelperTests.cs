@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Reflection;
 using System.Xml;
 using Xunit;
@@ -20,6 +21,9 @@ namespace LANVATIA.Persistent.Tests
 
         [SqlArg(Symbol.Equal, "City")]
         public string City { get; set; }
+
+        [SqlArg(Symbol.MoreThan, "Born")]
+        public DateTime? Since { get; set; }
     }
 
     public class Item
@@ -32,6 +36,13 @@ namespace LANVATIA.Persistent.Tests
         public int Count { get; set; }
     }
 
+    public class StockItem : Item
+    {
+        public decimal? Price { get; set; }
+
+        public string Label => Name + Count;
+    }
+
     /// <summary>The jobs that need no database.</summary>
     public class HelperTests
     {
@@ -39,6 +50,7 @@ namespace LANVATIA.Persistent.Tests
         public void WhereClause_gives_the_key_condition()
         {
             Assert.Equal(" 1 = 1  and Code='3'", new WhereClause<Person>().GetWhere(new Person { Id = 3, Name = "x" }));
+            Assert.Equal(" 1 = 1  and Code='3'", new WhereClause<Staff>().GetWhere(new Staff { Id = 3 }));
             Assert.ThrowsAny<Exception>(() => new WhereClause<Loose>().GetWhere(new Loose()));
         }
 
@@ -47,8 +59,8 @@ namespace LANVATIA.Persistent.Tests
         {
             SqlHelper helper = new SqlHelper();
             Assert.Equal(" 1 = 1 ", helper.GetWhere(new PersonArg { Name = " ", Age = -1, Born = DateTime.MinValue, City = null }));
-            Assert.Equal("select * from person where  1 = 1  and Name like '%o''b%' and Age >= '30' and Born < to_date('20200102030405','yyyy-mm-dd hh24:mi:ss') and City = 'Oslo'",
-                helper.GetSqlSelect("person", new PersonArg { Name = "o'b", Age = 30, Born = new DateTime(2020, 1, 2, 3, 4, 5), City = "Oslo" }));
+            Assert.Equal("select * from person where  1 = 1  and Name like '%o''b%' and Age >= '30' and Born < to_date('20200102030405','yyyy-mm-dd hh24:mi:ss') and City = 'Oslo' and Born > to_date('20190102030405','yyyy-mm-dd hh24:mi:ss')",
+                helper.GetSqlSelect("person", new PersonArg { Name = "o'b", Age = 30, Born = new DateTime(2020, 1, 2, 3, 4, 5), City = "Oslo", Since = new DateTime(2019, 1, 2, 3, 4, 5) }));
         }
 
         [Fact]
@@ -72,6 +84,17 @@ namespace LANVATIA.Persistent.Tests
             Assert.Null(back[0].Note);
             Assert.Null(back[1].Born);
             Assert.Equal(45, back[1].Age);
+
+            DataTable marks = new DataTable();
+            marks.Columns.Add("Id", typeof(int));
+            marks.Columns.Add("Grade", typeof(int));
+            marks.Columns.Add("Best", typeof(long));
+            marks.Rows.Add(1, 1, DBNull.Value);
+            marks.Rows.Add(2, 0, 1L);
+            IList<Mark> read = marks.ToList<Mark>();
+            Assert.Equal(Grade.High, read[0].Grade);
+            Assert.Null(read[0].Best);
+            Assert.Equal(Grade.High, read[1].Best);
         }
 
         private static List<string> ColumnNames(DataTable table)
@@ -95,7 +118,7 @@ namespace LANVATIA.Persistent.Tests
         }
 
         private const string Items =
-            "<items><item><code>1</code><Name>pen</Name><Count>4</Count></item>" +
+            "<items><item><code>1</code><Name>pen</Name><Count>4</Count><Price>2.5</Price></item>" +
             "<item><code>2</code><Name>ink</Name><Count/></item>" +
             "<entry code=\"3\" Name=\"cap\" Count=\"9\"/></items>";
 
@@ -113,8 +136,22 @@ namespace LANVATIA.Persistent.Tests
             Item entry = Assert.Single(xml.SelectAttribute("/items/entry"));
             Assert.Equal(3, entry.Id);
             Assert.Equal(9, entry.Count);
-            Assert.Equal("<item>\r\n  <Id>5</Id>\r\n  <Name>cup</Name>\r\n  <Count>1</Count>\r\n</item>".Replace("\r\n", Environment.NewLine),
-                xml.GetElement("item", new Item { Id = 5, Name = "cup", Count = 1 }));
+            string cup = xml.GetElement("item", new Item { Id = 5, Name = "cup", Count = 1 });
+            Assert.Equal("<item>\r\n  <code>5</code>\r\n  <Name>cup</Name>\r\n  <Count>1</Count>\r\n</item>".Replace("\r\n", Environment.NewLine), cup);
+            XmlDocument back = new XmlDocument();
+            back.LoadXml(cup);
+            Assert.Equal(5, Assert.Single(new XmlPersistent<Item>(back).SelectElement("/item")).Id);
+
+            XmlPersistent<StockItem> stock = new XmlPersistent<StockItem>(doc);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            List<StockItem> stocked = stock.SelectElement("/items/item");
+            CultureInfo.CurrentCulture = culture;
+            Assert.Equal(2.5m, stocked[0].Price);
+            Assert.Equal(1, stocked[0].Id);
+            Assert.Null(stocked[1].Price);
+            Assert.Equal("ink", stocked[1].Name);
+            Assert.Equal(9, Assert.Single(stock.SelectAttribute("/items/entry")).Count);
         }
 
         [Fact]
@@ -163,6 +200,8 @@ namespace LANVATIA.Persistent.Tests
             string json = table.ToJson();
             Assert.Equal("[{\"Id\":\"2\",\"Name\":\"bobby\"},{\"Id\":\"3\",\"Name\":\"cy\"}]", json);
             Assert.Equal("cy", System.Text.Json.JsonDocument.Parse(json).RootElement[1].GetProperty("Name").GetString());
+            table.Rows.Add(4, "say \"hi\" \\ bye");
+            Assert.Equal("say \"hi\" \\ bye", System.Text.Json.JsonDocument.Parse(table.ToJson()).RootElement[2].GetProperty("Name").GetString());
         }
     }
 }

@@ -31,6 +31,27 @@ namespace LANVATIA.Persistent.Tests
         public string Name { get; set; }
     }
 
+    /// <summary>Every mapped member, and the table, come from the base class.</summary>
+    public class Staff : Person
+    {
+    }
+
+    public enum Grade { Low, High }
+
+    /// <summary>Enum members, a computed property and an indexer; no table.</summary>
+    public class Mark
+    {
+        public int Id { get; set; }
+
+        public Grade Grade { get; set; }
+
+        public Grade? Best { get; set; }
+
+        public string Label => Id + ":" + Grade;
+
+        public int this[int index] => index;
+    }
+
     /// <summary>No [Table] attribute.</summary>
     public class Loose
     {

@@ -31,15 +31,25 @@ namespace LANVATIA.Persistent.Tests
         protected override string ExpectedName => "MYSQL";
         protected override IDbContext OpenOther() => new MySqlDataStore(ConnectionString);
         protected override List<Person> MapperQueryWithWhere(string where) => new MySqlPersistent<Person>(connection).QueryWithWhere(where);
-        protected override Person MapperQuerySingle(Person key) => new MySqlPersistent<Person>(connection).QuerySingle(key);
+        protected override T MapperQuerySingle<T>(T key) => new MySqlPersistent<T>(connection).QuerySingle(key);
         protected override Person MapperQuerySingleWithWhere(string where) => new MySqlPersistent<Person>(connection).QuerySingleWithWhere(where);
 
+        /// <summary>The person table with its Age read as an enum.</summary>
+        public class Ranked
+        {
+            [Persistent("Code", true)]
+            public int Id { get; set; }
+
+            public Grade Age { get; set; }
+        }
+
         [Fact]
-        public void Mapper_pages_with_limit()
+        public void Mapper_pages_with_limit_and_reads_enums()
         {
             Seed();
-            db.Insert(new Person { Id = 3, Name = "cy", Age = 20 });
-            Assert.Equal("bob", Assert.Single(new MySqlPersistent<Person>(connection).QueryWithPage(1, 1, "person")).Name);
+            db.Insert(new Person { Id = 3, Name = "cy", Age = 1 });
+            Assert.Equal("bob", Assert.Single(new MySqlPersistent<Person>(connection).QueryWithPage(1, 1, "select * from person")).Name);
+            Assert.Equal(Grade.High, new MySqlPersistent<Ranked>(connection).QuerySingle("select * from person where Code = 3").Age);
         }
 
         [Fact]

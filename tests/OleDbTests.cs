@@ -25,9 +25,10 @@ namespace LANVATIA.Persistent.Tests
         }
 
         protected override string ExpectedName => "OLEDB";
+        protected override bool PagesWithRownum => true;
         protected override IDbContext OpenOther() => new OleDbDataStore(ConnectionString);
         protected override List<Person> MapperQueryWithWhere(string where) => new Persistent<Person>(connection).QueryWithWhere(where);
-        protected override Person MapperQuerySingle(Person key) => new Persistent<Person>(connection).QuerySingle(key);
+        protected override T MapperQuerySingle<T>(T key) => new Persistent<T>(connection).QuerySingle(key);
         protected override Person MapperQuerySingleWithWhere(string where) => new Persistent<Person>(connection).QuerySingleWithWhere(where);
 
         public override void Dispose()

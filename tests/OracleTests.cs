@@ -26,9 +26,10 @@ namespace LANVATIA.Persistent.Tests
         }
 
         protected override string ExpectedName => "ORACLE";
+        protected override bool PagesWithRownum => true;
         protected override IDbContext OpenOther() => new OracleDataStore(ConnectionString);
         protected override List<Person> MapperQueryWithWhere(string where) => new PersistentOracle<Person>(connection).QueryWithWhere(where);
-        protected override Person MapperQuerySingle(Person key) => new PersistentOracle<Person>(connection).QuerySingle(key);
+        protected override T MapperQuerySingle<T>(T key) => new PersistentOracle<T>(connection).QuerySingle(key);
         protected override Person MapperQuerySingleWithWhere(string where) => new PersistentOracle<Person>(connection).QuerySingleWithWhere(where);
 
         public override void Dispose()

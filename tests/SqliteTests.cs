@@ -23,7 +23,7 @@ namespace LANVATIA.Persistent.Tests
         protected override string ExpectedName => "SQLITE";
         protected override IDbContext OpenOther() => new SqliteDataStore("Data Source=" + file);
         protected override List<Person> MapperQueryWithWhere(string where) => new SqlitePersistent<Person>(connection).QueryWithWhere(where);
-        protected override Person MapperQuerySingle(Person key) => new SqlitePersistent<Person>(connection).QuerySingle(key);
+        protected override T MapperQuerySingle<T>(T key) => new SqlitePersistent<T>(connection).QuerySingle(key);
         protected override Person MapperQuerySingleWithWhere(string where) => new SqlitePersistent<Person>(connection).QuerySingleWithWhere(where);
 
         public override void Dispose()

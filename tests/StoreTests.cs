@@ -20,8 +20,11 @@ namespace LANVATIA.Persistent.Tests
 
         protected abstract string ExpectedName { get; }
         protected abstract List<Person> MapperQueryWithWhere(string where);
-        protected abstract Person MapperQuerySingle(Person key);
+        protected abstract T MapperQuerySingle<T>(T key) where T : new();
         protected abstract Person MapperQuerySingleWithWhere(string where);
+
+        /// <summary>Paging through rownum needs the real engine: the stand-ins' SQLite refuses it.</summary>
+        protected virtual bool PagesWithRownum => false;
 
         /// <summary>A second store on the same database, to see what was committed.</summary>
         protected abstract IDbContext OpenOther();
@@ -76,6 +79,11 @@ namespace LANVATIA.Persistent.Tests
 
             db.BeginTransaction();
             Seed();
+            Assert.Equal(new[] { "1", "2" }, db.Query_Reader("select Code from person order by Code", 1)[0]);
+            DataTable changes = db.Query("select * from person order by Code");
+            changes.AcceptChanges();
+            changes.Rows[0]["Age"] = 31;
+            Assert.Equal(1, db.Update(changes, "select * from person"));
             db.Commit();
             Assert.Equal(2, CountOther());
         }
@@ -101,7 +109,8 @@ namespace LANVATIA.Persistent.Tests
             DataTable rows = db.Query("select * from person");
             rows.Rows.Add(1, "ann", 30, AnnBorn, "Oslo");
             rows.Rows.Add(2, "bob", 45, DBNull.Value, "Rome");
-            Assert.Equal(2, db.Insert("person", rows));
+            rows.Rows.Add(3, "cy", 20, DBNull.Value, null);
+            Assert.Equal(3, db.Insert("person", rows));
 
             DataTable table = db.Query("select * from person order by Code");
             table.PrimaryKey = new[] { table.Columns["Code"] };
@@ -115,10 +124,10 @@ namespace LANVATIA.Persistent.Tests
             Assert.Equal(1, db.Update(changes, "select * from person"));
             Assert.Equal(46, Convert.ToInt32(db.QueryScalar("select Age from person where Code = 2")));
 
-            DataTable key = db.Query("select * from person where Code = 1");
+            DataTable key = db.Query("select * from person where Code < 3");
             key.PrimaryKey = new[] { key.Columns["Code"] };
-            Assert.Equal(1, db.Delete("person", key));
-            Assert.Equal("bob", db.QueryScalar("select Name from person"));
+            Assert.Equal(2, db.Delete("person", key));
+            Assert.Equal("cy", db.QueryScalar("select Name from person"));
         }
 
         [Fact]
@@ -141,7 +150,10 @@ namespace LANVATIA.Persistent.Tests
             Assert.Equal("di", db.QuerySingle<Person>("select * from person where Age > ? and Name <> ?", 40, "bob").Name);
             Assert.Equal("ann", db.QuerySingle<Person>("select * from person where Code = 1").Name);
             Assert.Null(db.QuerySingle<Person>("select * from person where Code = 9"));
-            Assert.Equal("ann,bob,cy,di", Names(db.QueryWithPage<Person>(0, 2, "select * from person")));
+            if (PagesWithRownum)
+                Assert.Contains("rownum", Assert.ThrowsAny<Exception>(() => db.QueryWithPage<Person>(1, 2, "select * from person")).Message);
+            else
+                Assert.Equal("cy,di", Names(db.QueryWithPage<Person>(1, 2, "select * from person")));
         }
 
         [Fact]
@@ -197,6 +209,7 @@ namespace LANVATIA.Persistent.Tests
             Person ann = MapperQuerySingle(new Person { Id = 1 });
             Assert.Equal("Oslo", ann.City);
             Assert.Null(MapperQuerySingle(new Person { Id = 9 }));
+            Assert.Equal("Oslo", MapperQuerySingle(new Staff { Id = 1 }).City);
             Assert.Equal("bob", MapperQuerySingleWithWhere("Name = 'bob'").Name);
         }
 

@@ -15,7 +15,7 @@ namespace LANVATIA.Persistent.Tests
             db.Execute("create table person (Code int primary key, Name varchar(50), Age int, Born datetime, City varchar(50))");
             db.Insert((IList<Person>)new List<Person>
             {
-                new Person { Id = 1, Name = "ann", Age = 30, City = "Oslo" },
+                new Person { Id = 1, Name = "ann", Age = 30, Born = new DateTime(1990, 5, 1), City = "Oslo" },
                 new Person { Id = 2, Name = "bob", Age = 45, City = null },
                 new Person { Id = 3, Name = "cyan", Age = 20, City = "" }
             });
@@ -59,8 +59,15 @@ namespace LANVATIA.Persistent.Tests
         {
             int minimum = 25;
             Person probe = new Person { Name = "bob" };
+            string none = null;
+            DateTime limit = new DateTime(2000, 1, 1);
             Assert.Equal("ann,bob", Names(p => p.Age > minimum));
             Assert.Equal("bob", Names(p => p.Name == probe.Name));
+            Assert.Equal("bob", Names(p => p.City == none));
+            Assert.Equal("ann,cyan", Names(p => p.City != none));
+            Assert.Equal("ann", Names(p => p.Born < limit));
+            Assert.Equal("ann", Names(p => p.Born < limit.AddDays(1)));
+            Assert.Equal("bob", Names(p => p.Name == probe.Name.Trim()));
         }
 
         [Fact]
@@ -70,6 +77,32 @@ namespace LANVATIA.Persistent.Tests
             Assert.Equal(new[] { "bob", "ann", "cyan" }, db.Select<Person>().OrderByDescending(p => p.Age).AsEnumerable().Select(p => p.Name));
             Assert.Equal("bob", db.Select<Person>(p => p.Age > 40).FirstOrDefault().Name);
             Assert.Null(db.Select<Person>(p => p.Age > 90).FirstOrDefault());
+        }
+
+        [Fact]
+        public void Terminal_operators_keep_their_predicate()
+        {
+            Assert.Equal("bob", db.Select<Person>().First(p => p.Age > 40).Name);
+            Assert.Equal("ann", db.Select<Person>(p => p.Age > 25).First(p => p.Age < 40).Name);
+            Assert.Equal(2, db.Select<Person>().Count(p => p.Age < 40));
+            Assert.Equal(3, db.Select<Person>().Count());
+            Assert.True(db.Select<Person>().Any(p => p.Name == "cyan"));
+            Assert.False(db.Select<Person>().Any(p => p.Name == "dan"));
+            Assert.Equal(45, db.Select<Person>().Max(p => p.Age));
+        }
+
+        [Fact]
+        public void Queries_from_one_table_keep_their_own_filter()
+        {
+            Table<Person> people = new Table<Person>(db);
+            IQueryable<Person> old = people.Where(p => p.Age > 40);
+            IQueryable<Person> young = people.Where(p => p.Age < 25);
+            Assert.Equal(new[] { "bob" }, old.AsEnumerable().Select(p => p.Name));
+            Assert.Equal(new[] { "cyan" }, young.AsEnumerable().Select(p => p.Name));
+
+            Table<Person> all = new Table<Person>(db);
+            Assert.Equal("bob", Assert.Single(all.Query(p => p.Age > 40)).Name);
+            Assert.Equal(3, all.AsEnumerable().Count());
         }
 
         [Fact]
