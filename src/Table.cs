@@ -188,8 +188,7 @@ namespace LANVATIA.Persistent
 
 		protected bool IsNullConstant(Expression exp)
 		{
-			return (exp.NodeType == ExpressionType.Constant && ((ConstantExpression)exp).Value == null)
-				|| (exp.NodeType == ExpressionType.MemberAccess && VisitExpression(exp) == " NULL ");
+			return (exp.NodeType == ExpressionType.Constant && ((ConstantExpression)exp).Value == null);
 		}
 
 		private static string EscapeLiteral(object value)
@@ -212,16 +211,18 @@ namespace LANVATIA.Persistent
 			string result = "";
 			
 			result = VisitExpression(b.Left);
+			// A null constant and a captured null both visit as NULL, which takes IS and IS NOT.
+			string right = VisitExpression(b.Right);
 			switch (b.NodeType) {
 				case ExpressionType.Equal:
-					if (IsNullConstant(b.Right)) {
+					if (right == " NULL ") {
 						result += " IS ";
 					} else {
 						result += tokens[b.NodeType];
 					}
 					break;
 				case ExpressionType.NotEqual:
-					if (IsNullConstant(b.Right)) {
+					if (right == " NULL ") {
 						result += " IS NOT ";
 					} else {
 						result += tokens[b.NodeType];
@@ -240,7 +241,7 @@ namespace LANVATIA.Persistent
 					throw new NotSupportedException(
 						string.Format("The binary operator '{0}' is not supported", b.NodeType));
 			}
-			result += VisitExpression(b.Right);
+			result += right;
 			return b.NodeType == ExpressionType.OrElse ? "(" + result + ")" : result;
 		}
 		

@@ -55,25 +55,7 @@ namespace LANVATIA.Persistent
                     XmlNode value = node.SelectSingleNode(info.MapTo);
                     if (value == null) continue;
                     //处理可为null类型的数据
-                    object obj2 = value.InnerText;
-                    Type dataType = Nullable.GetUnderlyingType(info.DataType) ?? info.DataType;
-
-                    // Conversion uses Convert.ChangeType to the member type, or to the type a
-                    // nullable member wraps, and reads numbers and dates in the invariant culture.
-                    if (!string.IsNullOrEmpty(value.InnerText))
-                    {
-                        obj2 = Convert.ChangeType(value.InnerText, dataType, CultureInfo.InvariantCulture);
-                    }
-                    else
-                    {
-                        // An empty element becomes "0" converted to the member type, so an empty
-                        // int element reads as 0, and null for a nullable member. Empty text stays
-                        // "" for string members.
-                        if (info.DataType != typeof(string))
-                        {
-                            obj2 = dataType == info.DataType ? Convert.ChangeType("0", info.DataType) : null;
-                        }
-                    }
+                    object obj2 = ToValue(value.InnerText, info.DataType);
                     if (info.Field)
                     {
                         type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
@@ -106,12 +88,7 @@ namespace LANVATIA.Persistent
                     // text reads as an empty element does.
                     XmlNode value = node.SelectSingleNode("@" + info.MapTo);
                     if (value == null) continue;
-                    Type dataType = Nullable.GetUnderlyingType(info.DataType) ?? info.DataType;
-                    object obj2 = value.InnerText;
-                    if (!string.IsNullOrEmpty(value.InnerText))
-                        obj2 = Convert.ChangeType(value.InnerText, dataType, CultureInfo.InvariantCulture);
-                    else if (info.DataType != typeof(string))
-                        obj2 = dataType == info.DataType ? Convert.ChangeType("0", info.DataType) : null;
+                    object obj2 = ToValue(value.InnerText, info.DataType);
                     if (info.Field)
                     {
                         type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
@@ -217,6 +194,20 @@ namespace LANVATIA.Persistent
                 if (match) found.Add(node);
             }
             return found;
+        }
+
+        /// <summary>
+        /// An element's or attribute's text as a member's value: converted to the member type, or
+        /// to the type a nullable member wraps, reading numbers and dates in the invariant culture.
+        /// Empty text becomes "0" converted to the member type, so an empty int reads as 0, and
+        /// null for a nullable member; it stays "" for a string member.
+        /// </summary>
+        private static object ToValue(string text, Type memberType)
+        {
+            Type dataType = Nullable.GetUnderlyingType(memberType) ?? memberType;
+            if (!string.IsNullOrEmpty(text)) return Convert.ChangeType(text, dataType, CultureInfo.InvariantCulture);
+            if (memberType == typeof(string)) return text;
+            return dataType == memberType ? Convert.ChangeType("0", memberType) : null;
         }
 
         private static object GetValue(Type type, ColumnInfo info, T obj)
