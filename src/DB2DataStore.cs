@@ -662,10 +662,10 @@ namespace LANVATIA.Persistent
         {
             // One list per column, holding values as strings; columncount must not be more than
             // the reader's field count.
-            List<string>[] d = new List<string>[columncount];
+            List<string>[] result = new List<string>[columncount];
             for (int i = 0; i < columncount; i++)
             {
-                d[i] = new List<string>();
+                result[i] = new List<string>();
             }
             using (DB2Command command = new DB2Command(cmd, connection))
             {
@@ -679,11 +679,11 @@ namespace LANVATIA.Persistent
                     {
                         for (int i = 0; i < columncount; i++)
                         {
-                            d[i].Add(reader[i].ToString());
+                            result[i].Add(reader[i].ToString());
                         }
                     }
                 }
-                return d;
+                return result;
             }
 
         }

@@ -223,7 +223,7 @@ namespace LANVATIA.Persistent
             //获取表映射
             Type t = typeof(T);
             // Only the first TableAttribute counts; without one tableName stays null.
-            object[] attrs = t.GetCustomAttributes(typeof(TableAttribute), true) as object[];
+            object[] attrs = t.GetCustomAttributes(typeof(TableAttribute), true);
             if (attrs.Length > 0)
             {
                 tableName = ((TableAttribute)attrs[0]).TableName;
@@ -232,23 +232,23 @@ namespace LANVATIA.Persistent
             foreach (PropertyInfo info in t.GetProperties())
             {
                 //采用DisplayName作为标题
-                object[] attrs2 = info.GetCustomAttributes(typeof(DisplayNameAttribute), true) as DisplayNameAttribute[];
+                DisplayNameAttribute[] displayNames = info.GetCustomAttributes(typeof(DisplayNameAttribute), true) as DisplayNameAttribute[];
                 string caption = null;
-                if (attrs2.Length > 0)
+                if (displayNames.Length > 0)
                 {
-                    caption = ((DisplayNameAttribute)attrs2[0]).DisplayName;
+                    caption = displayNames[0].DisplayName;
                 }
 
                 //采用PersistentAttribute映射，没有则按成员名映射
-                object[] attrs1 = info.GetCustomAttributes(typeof(PersistentAttribute), true) as PersistentAttribute[];
+                PersistentAttribute[] persistentAttrs = info.GetCustomAttributes(typeof(PersistentAttribute), true) as PersistentAttribute[];
                 // An explicit PersistentAttribute decides both persistence and column name;
                 // Persistent(false) drops the member, and no attribute maps it by its own name
                 // with no key, unless it has no setter or is an indexer.
-                if (attrs1.Length > 0)
+                if (persistentAttrs.Length > 0)
                 {
-                    if (((PersistentAttribute)attrs1[0]).Persistent)
+                    if (persistentAttrs[0].Persistent)
                     {
-                        columns.Add(new ColumnInfo(false, info.Name, ((PersistentAttribute)attrs1[0]).MapTo, caption, info.PropertyType,((PersistentAttribute)attrs1[0]).IsKey));  
+                        columns.Add(new ColumnInfo(false, info.Name, persistentAttrs[0].MapTo, caption, info.PropertyType,persistentAttrs[0].IsKey));  
                     }
                 }
                 else if (info.CanWrite && info.GetIndexParameters().Length == 0)
@@ -261,20 +261,20 @@ namespace LANVATIA.Persistent
             foreach (FieldInfo info in t.GetFields())
             {
                 //采用DisplayName作为标题
-                object[] attrs2 = info.GetCustomAttributes(typeof(DisplayNameAttribute), true) as DisplayNameAttribute[];
+                DisplayNameAttribute[] displayNames = info.GetCustomAttributes(typeof(DisplayNameAttribute), true) as DisplayNameAttribute[];
                 string caption = null;
-                if (attrs2.Length > 0)
+                if (displayNames.Length > 0)
                 {
-                    caption = ((DisplayNameAttribute)attrs2[0]).DisplayName;
+                    caption = displayNames[0].DisplayName;
                 }
 
                 //采用PersistentAttribute映射，没有则按成员名映射
-                object[] attrs1 = info.GetCustomAttributes(typeof(PersistentAttribute), true) as PersistentAttribute[];
-                if (attrs1.Length > 0)
+                PersistentAttribute[] persistentAttrs = info.GetCustomAttributes(typeof(PersistentAttribute), true) as PersistentAttribute[];
+                if (persistentAttrs.Length > 0)
                 {
-                    if (((PersistentAttribute)attrs1[0]).Persistent)
+                    if (persistentAttrs[0].Persistent)
                     {
-                        columns.Add(new ColumnInfo(true, info.Name, ((PersistentAttribute)attrs1[0]).MapTo, caption, info.FieldType,((PersistentAttribute)attrs1[0]).IsKey));  
+                        columns.Add(new ColumnInfo(true, info.Name, persistentAttrs[0].MapTo, caption, info.FieldType,persistentAttrs[0].IsKey));  
                     }
                 }
                 else

@@ -360,21 +360,21 @@ namespace LANVATIA.Persistent
 
         private string ReplaceParameters(string sql)
         {
-            StringBuilder std = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             int j = 0;
             for (int i = 0; i < sql.Length; i++)
             {
                 if (sql[i] == Convert.ToChar("?"))
                 {
-                    std.Append("@param" + j.ToString() + " ");
+                    sb.Append("@param" + j.ToString() + " ");
                     j++;
                 }
                 else
                 {
-                    std.Append(sql[i]);
+                    sb.Append(sql[i]);
                 }
             }
-            return std.ToString();
+            return sb.ToString();
         }
 
         #region Execute and QueryScalar

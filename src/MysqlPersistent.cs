@@ -51,14 +51,14 @@ namespace LANVATIA.Persistent
         public List<T> QueryWithWhere(string whereClause)
         {
             if (string.IsNullOrEmpty(tableName)) throw new Exception(string.Format("The class '{0}' not define Table Attribute", typeof(T).FullName));
-            var tmp = string.Format("select * from {0} ",tableName);
+            var sql = string.Format("select * from {0} ",tableName);
 
             if (!string.IsNullOrEmpty(whereClause))
             {
-                tmp += "where 1 = 1 and "+whereClause;
+                sql += "where 1 = 1 and "+whereClause;
             }
 
-            return Query(tmp);
+            return Query(sql);
         }
 
         public T QuerySingle(T obj)
@@ -71,13 +71,13 @@ namespace LANVATIA.Persistent
         public T QuerySingleWithWhere(string whereClause)
         {
             if (string.IsNullOrEmpty(tableName)) throw new Exception(string.Format("The class '{0}' not define Table Attribute", typeof(T).FullName));
-            var tmp = string.Format("select * from {0} ", tableName);
+            var sql = string.Format("select * from {0} ", tableName);
 
             if (!string.IsNullOrEmpty(whereClause))
             {
-                tmp += "where 1 = 1 and " + whereClause;
+                sql += "where 1 = 1 and " + whereClause;
             }
-            List<T> list = Query(tmp);
+            List<T> list = Query(sql);
             if (list.Count > 0) return list[0];
             else return default(T);
         }
@@ -202,8 +202,8 @@ namespace LANVATIA.Persistent
         public List<T> QueryWithPage(int page, int pageSize, string sql)
         {
             int low = page * pageSize;
-            var sql1 = string.Format("select * from ({0}) t limit {1}, {2}", sql, low, pageSize);
-            return Query(sql1);
+            var sqlWithPage = string.Format("select * from ({0}) t limit {1}, {2}", sql, low, pageSize);
+            return Query(sqlWithPage);
         }
 
         public List<T> Query(string sql)
@@ -553,13 +553,13 @@ namespace LANVATIA.Persistent
             PropertyInfo[] properties = t.GetProperties();
             foreach (PropertyInfo pi in properties)
             {
-                bool attribute = false;
+                bool hasAttr = false;
                 foreach (Attribute attr in pi.GetCustomAttributes(true))
                 {
                     PersistentAttribute persistentAttr = attr as PersistentAttribute;
                     if (persistentAttr != null)
                     {
-                        attribute = true;
+                        hasAttr = true;
                         if (persistentAttr.Persistent)
                         {
                             if(persistentAttr.IsKey)isReadonly =false;
@@ -567,7 +567,7 @@ namespace LANVATIA.Persistent
                         }
                     }
                 }
-                if (!attribute)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(false, pi.Name, pi.PropertyType, false));
                 }
@@ -576,13 +576,13 @@ namespace LANVATIA.Persistent
             FieldInfo[] fields = t.GetFields();
             foreach (FieldInfo fi in fields)
             {
-                bool attribute = false;
+                bool hasAttr = false;
                 foreach (Attribute attr in fi.GetCustomAttributes(true))
                 {
                     PersistentAttribute persistentAttr = attr as PersistentAttribute;
                     if (persistentAttr != null)
                     {
-                        attribute = true;
+                        hasAttr = true;
                         if (persistentAttr.Persistent)
                         {
                             if(persistentAttr.IsKey)isReadonly =false;
@@ -590,7 +590,7 @@ namespace LANVATIA.Persistent
                         }
                     }
                 }
-                if (!attribute)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(true, fi.Name, fi.FieldType, false));
                 }

@@ -532,10 +532,10 @@ namespace LANVATIA.Persistent
             {
                 result[i] = new List<string>();
             }
-            using (OleDbCommand _cmd = new OleDbCommand(cmd, connection))
+            using (OleDbCommand command = new OleDbCommand(cmd, connection))
             {
-                if (trans != null) _cmd.Transaction = trans;
-                using (OleDbDataReader dbReader = _cmd.ExecuteReader())
+                if (trans != null) command.Transaction = trans;
+                using (OleDbDataReader dbReader = command.ExecuteReader())
                 {
                     while (dbReader.Read())
                     {
@@ -563,7 +563,7 @@ namespace LANVATIA.Persistent
             dataAdapter.MissingSchemaAction = MissingSchemaAction.Add;
             // Creating the command builder attaches it to the adapter so the update commands are
             // generated from the select statement.
-            OleDbCommandBuilder dbcb = new OleDbCommandBuilder(dataAdapter);
+            OleDbCommandBuilder builder = new OleDbCommandBuilder(dataAdapter);
             return dataAdapter.Update(changes);
         }
 

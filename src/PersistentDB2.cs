@@ -138,7 +138,7 @@ namespace LANVATIA.Persistent
             if (string.IsNullOrEmpty(tableName))
                 throw new Exception(string.Format("The class '{0}' not define Table Attribute", typeof(T).FullName));
             Type type = typeof(T);
-            string ws = " 1 = 1 ";
+            string condition = " 1 = 1 ";
             List<object> keyValues = new List<object>();
             foreach (ColumnInfo col in columns)
             {
@@ -157,7 +157,7 @@ namespace LANVATIA.Persistent
                     }
                     if (col.IsKey)
                     {
-                        ws = ws + " and " + col.MapTo + "=?";
+                        condition = condition + " and " + col.MapTo + "=?";
                         keyValues.Add(o);
                     }
                 }
@@ -167,7 +167,7 @@ namespace LANVATIA.Persistent
                 }
             }
            
-            return Query(string.Format("select * from {0} where {1}", tableName, ws), keyValues.ToArray());
+            return Query(string.Format("select * from {0} where {1}", tableName, condition), keyValues.ToArray());
         }
 
         public T QuerySingle(string sql)
@@ -331,25 +331,25 @@ namespace LANVATIA.Persistent
         {
             int result = 0;
             Type objType = typeof(T);
-            string s1 = "", s2 = "", sql = "";
+            string columnsString = "", valuesString = "", sql = "";
 
             if (table.Contains("["))
             {
                 foreach (ColumnInfo col in columns)
                 {
-                    s1 += "[" + col.MapTo + "],";
-                    s2 += "?,";
+                    columnsString += "[" + col.MapTo + "],";
+                    valuesString += "?,";
                 }
             }
             else
             {
                 foreach (ColumnInfo col in columns)
                 {
-                    s1 += col.MapTo + ",";
-                    s2 += string.Format("?,",col.MapTo);
+                    columnsString += col.MapTo + ",";
+                    valuesString += string.Format("?,",col.MapTo);
                 }
             }
-            sql = string.Format("insert into {0} ({1}) values ({2})", table, s1.Remove(s1.Length - 1, 1), s2.Remove(s2.Length - 1, 1));
+            sql = string.Format("insert into {0} ({1}) values ({2})", table, columnsString.Remove(columnsString.Length - 1, 1), valuesString.Remove(valuesString.Length - 1, 1));
 
             using (DB2Command cmd = new DB2Command(sql, connection))
             {
@@ -419,7 +419,7 @@ namespace LANVATIA.Persistent
                 throw new Exception("没有定义主键，不能完成更新操作。");
             }
             Type objType = typeof(T);
-            string s1 = "", s3 = " 1 = 1 ";
+            string setString = "", strKeys = " 1 = 1 ";
             List<KeyValuePair<string, object>> keyValues = new List<KeyValuePair<string, object>>();
 
             using (DB2Command cmd = new DB2Command())
@@ -441,12 +441,12 @@ namespace LANVATIA.Persistent
 
                     if (col.IsKey)
                     {
-                        s3 = s3 + " and " + col.MapTo + "=?";
+                        strKeys = strKeys + " and " + col.MapTo + "=?";
                         keyValues.Add(new KeyValuePair<string, object>(col.Name, value));
                     }
                     else
                     {
-                        s1 = s1 + string.Format("{0}=?,",col.MapTo);
+                        setString = setString + string.Format("{0}=?,",col.MapTo);
                         if (value != null)
                         {
                             cmd.Parameters.Add(col.Name, value);
@@ -462,8 +462,8 @@ namespace LANVATIA.Persistent
                     cmd.Parameters.Add(key.Key, key.Value);
                 }
                 // Only key columns are mapped: there is nothing to set.
-                if (s1.Length == 0) return result;
-                cmd.CommandText = string.Format("update {0} set {1} where {2}", table, s1.Remove(s1.Length - 1, 1), s3);
+                if (setString.Length == 0) return result;
+                cmd.CommandText = string.Format("update {0} set {1} where {2}", table, setString.Remove(setString.Length - 1, 1), strKeys);
                 result += cmd.ExecuteNonQuery();
             }
             return result;
@@ -504,7 +504,7 @@ namespace LANVATIA.Persistent
             }
 
             Type objType = typeof(T);
-            string s3 = " 1 = 1 ";
+            string strKeys = " 1 = 1 ";
             List<KeyValuePair<string, object>> keyValues = new List<KeyValuePair<string, object>>();
 
             foreach (ColumnInfo col in columns)
@@ -521,11 +521,11 @@ namespace LANVATIA.Persistent
 
                 if (col.IsKey)
                 {
-                       s3 = s3 + " and " + col.MapTo + "=?";
+                       strKeys = strKeys + " and " + col.MapTo + "=?";
                        keyValues.Add(new KeyValuePair<string, object>(col.Name, value));
                 }
             }
-            string sql = string.Format("delete from {0} where {1}", table, s3);
+            string sql = string.Format("delete from {0} where {1}", table, strKeys);
             using (DB2Command cmd = new DB2Command(sql, connection))
             {
                 if (trans != null)
@@ -546,9 +546,9 @@ namespace LANVATIA.Persistent
 
             foreach (Attribute attr in attributes)
             {
-                TableAttribute d = attr as TableAttribute;
-                if (d != null)
-                    tableName = d.TableName;
+                TableAttribute tableAttr = attr as TableAttribute;
+                if (tableAttr != null)
+                    tableName = tableAttr.TableName;
             }
 
 
@@ -560,14 +560,14 @@ namespace LANVATIA.Persistent
 
                 foreach (Attribute attr in attributes)
                 {
-                    PersistentAttribute d = attr as PersistentAttribute;
-                    if (d != null)
+                    PersistentAttribute persistentAttr = attr as PersistentAttribute;
+                    if (persistentAttr != null)
                     {
                         hasAttribute = true;
-                        if (d.Persistent)
+                        if (persistentAttr.Persistent)
                         {
-                            if (d.IsKey) isReadonly = false;
-                            columns.Add( new ColumnInfo(false, info.Name, d.MapTo, info.PropertyType, d.IsKey));
+                            if (persistentAttr.IsKey) isReadonly = false;
+                            columns.Add( new ColumnInfo(false, info.Name, persistentAttr.MapTo, info.PropertyType, persistentAttr.IsKey));
                         }
                     }
                 }
@@ -585,14 +585,14 @@ namespace LANVATIA.Persistent
 
                 foreach (Attribute attr in attributes)
                 {
-                    PersistentAttribute d = attr as PersistentAttribute;
-                    if (d != null)
+                    PersistentAttribute persistentAttr = attr as PersistentAttribute;
+                    if (persistentAttr != null)
                     {
                         hasAttribute = true;
-                        if (d.Persistent)
+                        if (persistentAttr.Persistent)
                         {
-                            if (d.IsKey) isReadonly = false;
-                            columns.Add(new ColumnInfo(true, info.Name, d.MapTo, info.FieldType, d.IsKey));
+                            if (persistentAttr.IsKey) isReadonly = false;
+                            columns.Add(new ColumnInfo(true, info.Name, persistentAttr.MapTo, info.FieldType, persistentAttr.IsKey));
                         }
                     }
                 }

@@ -692,7 +692,7 @@ namespace LANVATIA.Persistent
         {
             Type objType = typeof(T);
 
-            PersistentAttribute z;
+            PersistentAttribute persistentAttr;
 
             foreach (Attribute a in objType.GetCustomAttributes(true))
             {
@@ -705,23 +705,23 @@ namespace LANVATIA.Persistent
 
             foreach (var p in objType.GetProperties())
             {
-                bool flag = false;
+                bool hasAttr = false;
                 foreach (Attribute a in p.GetCustomAttributes(true))
                 {
-                    z = a as PersistentAttribute;
-                    if (z != null)
+                    persistentAttr = a as PersistentAttribute;
+                    if (persistentAttr != null)
                     {
-                        flag = true;
-                        if (z.Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {
-                            if (z.IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
 
-                            columns.Add(new ColumnInfo(false, p.Name, z.MapTo, p.PropertyType, z.IsKey));
+                            columns.Add(new ColumnInfo(false, p.Name, persistentAttr.MapTo, p.PropertyType, persistentAttr.IsKey));
                         }
                     }
                 }
-                if (!flag)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(false, p.Name, p.PropertyType, false));
                 }
@@ -729,23 +729,23 @@ namespace LANVATIA.Persistent
 
             foreach (var f in objType.GetFields())
             {
-                bool flag = false;
+                bool hasAttr = false;
                 foreach (Attribute a in f.GetCustomAttributes(true))
                 {
-                    z = a as PersistentAttribute;
-                    if (z != null)
+                    persistentAttr = a as PersistentAttribute;
+                    if (persistentAttr != null)
                     {
-                        flag = true;
-                        if (z.Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {
-                            if (z.IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
 
-                            columns.Add(new ColumnInfo(true, f.Name, z.MapTo, f.FieldType, z.IsKey));
+                            columns.Add(new ColumnInfo(true, f.Name, persistentAttr.MapTo, f.FieldType, persistentAttr.IsKey));
                         }
                     }
                 }
-                if (!flag)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(true, f.Name, f.FieldType, false));
                 }

@@ -146,31 +146,31 @@ namespace LANVATIA.Persistent
                             // T().
                             if (value.GetType() == typeof(DBNull))
                                 continue;
-                            object value1 = null;
+                            object memberValue = null;
                             // Non-generic types are converted directly, for example an Oracle
                             // decimal 5 becomes an int 5 when DataType is int.
                             if (!info.DataType.IsGenericType)
                             {
-                                value1 = Convert.ChangeType(value, info.DataType);
+                                memberValue = Convert.ChangeType(value, info.DataType);
                             }
                             else
                             {
                                 Type genType = info.DataType.GetGenericTypeDefinition();
                                 // For a nullable type such as int?, the value is converted to the
-                                // underlying int. Other generic types leave value1 null, so the
+                                // underlying int. Other generic types leave memberValue null, so the
                                 // member is set to null.
                                 if (genType == typeof(Nullable<>))
                                 {
-                                    value1 = Convert.ChangeType(value, Nullable.GetUnderlyingType(info.DataType));
+                                    memberValue = Convert.ChangeType(value, Nullable.GetUnderlyingType(info.DataType));
                                 }
                             }
                             if (info.Field)
                             {
-                                type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, t, new object[] { value1 });
+                                type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, t, new object[] { memberValue });
                             }
                             else
                             {
-                                type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, t, new object[] { value1 });
+                                type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, t, new object[] { memberValue });
                             }
                         }
                     }
@@ -288,38 +288,38 @@ namespace LANVATIA.Persistent
         /// </summary>
         public static void GetMemberInfo()
         {
-            Type em = typeof(T);
+            Type type = typeof(T);
 
             // If more than one Table attribute is found, the last one wins.
-            foreach (Attribute ss in em.GetCustomAttributes(true))
+            foreach (Attribute attr in type.GetCustomAttributes(true))
             {
-                if (ss is TableAttribute)
+                if (attr is TableAttribute tableAttr)
                 {
-                    tableName = (ss as TableAttribute).TableName;
+                    tableName = tableAttr.TableName;
                 }
             }
 
             #region Property
-            foreach (PropertyInfo info in em.GetProperties())
+            foreach (PropertyInfo info in type.GetProperties())
             {
-                bool isNew = false;
+                bool hasAttr = false;
                 // A Persistent attribute with Persistent=false excludes the member. A member with
                 // no such attribute is mapped under its own name as a non-key column.
-                foreach (Attribute aa in info.GetCustomAttributes(true))
+                foreach (Attribute attr in info.GetCustomAttributes(true))
                 {
-                    if (aa is PersistentAttribute)
+                    if (attr is PersistentAttribute persistentAttr)
                     {
-                        isNew = true;
-                        if ((aa as PersistentAttribute).Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {//持久化特性，数据键值，验证改数据列是否为主键。
-                            if ((aa as PersistentAttribute).IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
-                            columns.Add(new ColumnInfo(false, info.Name, (aa as PersistentAttribute).MapTo, info.PropertyType, (aa as PersistentAttribute).IsKey));
+                            columns.Add(new ColumnInfo(false, info.Name, persistentAttr.MapTo, info.PropertyType, persistentAttr.IsKey));
                         }
                     }
                 }
                 // A property with no setter cannot take a column's value, so it is not mapped.
-                if (!isNew && info.CanWrite)
+                if (!hasAttr && info.CanWrite)
                 {//非特性，数据键值
                     columns.Add(new ColumnInfo(false, info.Name, info.PropertyType, false));
                 }
@@ -329,23 +329,23 @@ namespace LANVATIA.Persistent
             #region Field
             // GetFields returns only public fields, while GetProperties returns only public
             // properties.
-            foreach (FieldInfo info in em.GetFields())
+            foreach (FieldInfo info in type.GetFields())
             {
-                bool isNew = false;
-                foreach (Attribute aa in info.GetCustomAttributes(true))
+                bool hasAttr = false;
+                foreach (Attribute attr in info.GetCustomAttributes(true))
                 {
-                    if (aa is PersistentAttribute)
+                    if (attr is PersistentAttribute persistentAttr)
                     {
-                        isNew = true;
-                        if ((aa as PersistentAttribute).Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {
-                            if ((aa as PersistentAttribute).IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
-                            columns.Add(new ColumnInfo(true, info.Name, (aa as PersistentAttribute).MapTo, info.FieldType, (aa as PersistentAttribute).IsKey));
+                            columns.Add(new ColumnInfo(true, info.Name, persistentAttr.MapTo, info.FieldType, persistentAttr.IsKey));
                         }
                     }
                 }
-                if (!isNew)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(true, info.Name, info.FieldType, false));
                 }

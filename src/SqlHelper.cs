@@ -111,10 +111,10 @@ namespace LANVATIA.Persistent
             {
                 foreach (Attribute a in p.GetCustomAttributes(typeof(SqlArgAttribute), false))
                 {
-                    SqlArgAttribute z = a as SqlArgAttribute;
-                    if (z != null)
+                    SqlArgAttribute argAttr = a as SqlArgAttribute;
+                    if (argAttr != null)
                     {
-                        columns.Add(new ArgColumnInfo(p.Name, z.MapTo, z.CompareSymbol, p.PropertyType, z.UseLike));
+                        columns.Add(new ArgColumnInfo(p.Name, argAttr.MapTo, argAttr.CompareSymbol, p.PropertyType, argAttr.UseLike));
                     }
                 }
             }

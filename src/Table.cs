@@ -252,22 +252,22 @@ namespace LANVATIA.Persistent
 				case ExpressionType.MemberInit:
 					break;
 				case ExpressionType.MemberAccess:
-					MemberExpression mber = expression as MemberExpression;
+					MemberExpression member = expression as MemberExpression;
 					
 					
-					if (mber.Expression.NodeType == ExpressionType.Parameter)
+					if (member.Expression.NodeType == ExpressionType.Parameter)
 					{
-						string fieldName = mber.Member.Name;
+						string fieldName = member.Member.Name;
 						if(dictColumn.ContainsKey(fieldName)) {
 							result = dictColumn[fieldName].MapTo;
 						} else{
 							result = fieldName;
 						}
 					}
-					else if (mber.Expression.NodeType == ExpressionType.MemberAccess)
+					else if (member.Expression.NodeType == ExpressionType.MemberAccess)
 					{
-						object container = Expression.Lambda(mber.Expression).Compile().DynamicInvoke();
-						object value = container.GetType().InvokeMember(mber.Member.Name,
+						object container = Expression.Lambda(member.Expression).Compile().DynamicInvoke();
+						object value = container.GetType().InvokeMember(member.Member.Name,
 						                                                BindingFlags.Instance
 						                                                | BindingFlags.GetProperty
 						                                                | BindingFlags.GetField
@@ -279,10 +279,10 @@ namespace LANVATIA.Persistent
 						
 						result += Literal(value);
 					}
-					else if (mber.Expression.NodeType == ExpressionType.Constant)
+					else if (member.Expression.NodeType == ExpressionType.Constant)
 					{
-						object container = Expression.Lambda(mber.Expression).Compile().DynamicInvoke();
-						object value = container.GetType().InvokeMember(mber.Member.Name,
+						object container = Expression.Lambda(member.Expression).Compile().DynamicInvoke();
+						object value = container.GetType().InvokeMember(member.Member.Name,
 						                                                BindingFlags.Instance | BindingFlags.GetProperty
 						                                                | BindingFlags.GetField | BindingFlags.Public
 						                                                | BindingFlags.NonPublic
@@ -291,10 +291,10 @@ namespace LANVATIA.Persistent
 						
 						result += Literal(value);
 					}
-					else if (mber.Expression.NodeType == ExpressionType.Call)
+					else if (member.Expression.NodeType == ExpressionType.Call)
 					{
-						object container = Expression.Lambda(mber.Expression).Compile().DynamicInvoke();
-						object value = container.GetType().InvokeMember(mber.Member.Name,
+						object container = Expression.Lambda(member.Expression).Compile().DynamicInvoke();
+						object value = container.GetType().InvokeMember(member.Member.Name,
 						                                                BindingFlags.Instance | BindingFlags.GetProperty
 						                                                | BindingFlags.GetField | BindingFlags.Public
 						                                                | BindingFlags.NonPublic

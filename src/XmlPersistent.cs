@@ -55,14 +55,14 @@ namespace LANVATIA.Persistent
                     XmlNode value = node.SelectSingleNode(info.MapTo);
                     if (value == null) continue;
                     //处理可为null类型的数据
-                    object obj2 = ToValue(value.InnerText, info.DataType);
+                    object memberValue = ToValue(value.InnerText, info.DataType);
                     if (info.Field)
                     {
-                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { memberValue });
                     }
                     else
                     {
-                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { memberValue });
                     }
                 }
             }
@@ -88,14 +88,14 @@ namespace LANVATIA.Persistent
                     // text reads as an empty element does.
                     XmlNode value = node.SelectSingleNode("@" + info.MapTo);
                     if (value == null) continue;
-                    object obj2 = ToValue(value.InnerText, info.DataType);
+                    object memberValue = ToValue(value.InnerText, info.DataType);
                     if (info.Field)
                     {
-                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[] { memberValue });
                     }
                     else
                     {
-                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { obj2 });
+                        type.InvokeMember(info.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.SetProperty, null, obj, new object[] { memberValue });
                     }
                 }
             }
@@ -109,7 +109,7 @@ namespace LANVATIA.Persistent
         {
             Type type = typeof(T);
             System.Xml.Linq.XDocument doc = new System.Xml.Linq.XDocument(new System.Xml.Linq.XDeclaration("1.0", "utf-8", "yes"));
-            System.Xml.Linq.XElement ele = new System.Xml.Linq.XElement(name, "");
+            System.Xml.Linq.XElement element = new System.Xml.Linq.XElement(name, "");
             // The result is not used, but it still runs the XPath against the source document.
             XmlNodeList list = this.doc.SelectNodes(name);
             foreach (ColumnInfo info in columns)
@@ -125,10 +125,10 @@ namespace LANVATIA.Persistent
                 }
                 // Child elements are named after MapTo, as SelectElement reads them. A null value
                 // produces an empty element.
-                System.Xml.Linq.XElement eles = new System.Xml.Linq.XElement(info.MapTo, value);
-                ele.Add(eles);
+                System.Xml.Linq.XElement child = new System.Xml.Linq.XElement(info.MapTo, value);
+                element.Add(child);
             }
-            doc.Add(ele);
+            doc.Add(element);
             // XDocument.ToString omits the XML declaration. Only the root element and its contents
             // are returned.
             return doc.ToString();
@@ -279,30 +279,30 @@ namespace LANVATIA.Persistent
         /// </summary>
         public static void GetMemberInfo()
         {
-            Type em = typeof(T);
+            Type type = typeof(T);
 
 
             #region Property
-            foreach (PropertyInfo info in em.GetProperties())
+            foreach (PropertyInfo info in type.GetProperties())
             {
-                bool isNew = false;
+                bool hasAttr = false;
                 // An attribute with Persistent=false excludes the member. A member with no
                 // attribute is mapped under its own name as a non-key column.
-                foreach (Attribute aa in info.GetCustomAttributes(true))
+                foreach (Attribute attr in info.GetCustomAttributes(true))
                 {
-                    if (aa is PersistentAttribute)
+                    if (attr is PersistentAttribute persistentAttr)
                     {
-                        isNew = true;
-                        if ((aa as PersistentAttribute).Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {//持久化特性，数据键值，验证改数据列是否为主键。
-                            if ((aa as PersistentAttribute).IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
-                            columns.Add(new ColumnInfo(false, info.Name, (aa as PersistentAttribute).MapTo, info.PropertyType, (aa as PersistentAttribute).IsKey));
+                            columns.Add(new ColumnInfo(false, info.Name, persistentAttr.MapTo, info.PropertyType, persistentAttr.IsKey));
                         }
                     }
                 }
                 // A property with no setter cannot take a value read back, so it is not mapped.
-                if (!isNew && info.CanWrite)
+                if (!hasAttr && info.CanWrite)
                 {//非特性，数据键值
                     columns.Add(new ColumnInfo(false, info.Name, info.PropertyType, false));
                 }
@@ -310,23 +310,23 @@ namespace LANVATIA.Persistent
             #endregion
 
             #region Field
-            foreach (FieldInfo info in em.GetFields())
+            foreach (FieldInfo info in type.GetFields())
             {
-                bool isNew = false;
-                foreach (Attribute aa in info.GetCustomAttributes(true))
+                bool hasAttr = false;
+                foreach (Attribute attr in info.GetCustomAttributes(true))
                 {
-                    if (aa is PersistentAttribute)
+                    if (attr is PersistentAttribute persistentAttr)
                     {
-                        isNew = true;
-                        if ((aa as PersistentAttribute).Persistent)
+                        hasAttr = true;
+                        if (persistentAttr.Persistent)
                         {
-                            if ((aa as PersistentAttribute).IsKey)
+                            if (persistentAttr.IsKey)
                                 isReadonly = false;
-                            columns.Add(new ColumnInfo(true, info.Name, (aa as PersistentAttribute).MapTo, info.FieldType, (aa as PersistentAttribute).IsKey));
+                            columns.Add(new ColumnInfo(true, info.Name, persistentAttr.MapTo, info.FieldType, persistentAttr.IsKey));
                         }
                     }
                 }
-                if (!isNew)
+                if (!hasAttr)
                 {
                     columns.Add(new ColumnInfo(true, info.Name, info.FieldType, false));
                 }
