@@ -296,12 +296,10 @@ namespace LANVATIA.Persistent
         /// <returns></returns>
         public IList<T> Query<T>() where T : new()
         {
-            IList<T> result = new List<T>();
             // Each call builds a fresh PersistentDB2 over this connection and the current
             // transaction, so ORM work joins an open transaction.
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            result = persistent.Query();
-            return result;
+            return persistent.Query();
         }
 
         /// <summary>
@@ -319,10 +317,8 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>(string sql, params object[] args) where T : new()
         {
-            IList<T> result = new List<T>();
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            result = persistent.Query(sql, args);
-            return result;
+            return persistent.Query(sql, args);
         }
 
         /// <summary>
@@ -335,26 +331,20 @@ namespace LANVATIA.Persistent
         /// <returns></returns>
         public IList<T> QueryWithPage<T>(int page, int pageSize, string sql) where T : new()
         {
-            IList<T> result = new List<T>();
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            result = persistent.QueryWithPage(page, pageSize, sql);
-            return result;
+            return persistent.QueryWithPage(page, pageSize, sql);
         }
 
         public IList<T> Query<T>(string sql) where T : new()
         {
-            IList<T> result = new List<T>();
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            result = persistent.Query(sql);
-            return result;
+            return persistent.Query(sql);
         }
 
         public T QuerySingle<T>(string sql) where T : new()
         {
-            T result = default(T);
             PersistentDB2<T> persistent = new PersistentDB2<T>(connection, trans);
-            result = persistent.QuerySingle(sql);
-            return result;
+            return persistent.QuerySingle(sql);
         }
 
         /// <summary>
@@ -417,7 +407,7 @@ namespace LANVATIA.Persistent
                     }
 
 
-                    int iRet = command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                     // Results come back in the same order as outParams. A null output value throws
                     // at ToString and ends up in the wrapping exception.
                     outResults = command.Parameters.Cast<DB2Parameter>().Where(x => x.Direction == ParameterDirection.Output)

@@ -17,10 +17,8 @@ namespace LANVATIA.Persistent
         /// <returns></returns>
         public static IList<T> ToList<T>(this DataTable table) where T : new()
         {
-            IList<T> result = new List<T>();
             DataTablePersistent<T> persistent = new DataTablePersistent<T>();
-            result = persistent.ToList(table);
-            return result;
+            return persistent.ToList(table);
         }
 
         /// <summary>

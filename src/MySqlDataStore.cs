@@ -252,12 +252,10 @@ namespace LANVATIA.Persistent
         #region Object Persistence
         public IList<T> Query<T>() where T : new()
         {
-            IList<T> lst = new List<T>();
             // Object persistence shares this store's connection and current transaction, so these
             // calls take part in an open transaction.
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            lst = db.Query();
-            return lst;
+            return db.Query();
         }
 
         public T QuerySingle<T>(string sql, params object[] args) where T : new()
@@ -270,34 +268,26 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>(string sql, params object[] args) where T : new()
         {
-            IList<T> lst = new List<T>();
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            lst = db.Query(sql, args);
-            return lst;
+            return db.Query(sql, args);
         }
 
         public IList<T> QueryWithPage<T>(int page, int pageSize, string sql) where T : new()
         {
-            IList<T> lst = new List<T>();
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            lst = db.QueryWithPage(page, pageSize, sql);
-            return lst;
+            return db.QueryWithPage(page, pageSize, sql);
         }
 
         public IList<T> Query<T>(string sql) where T : new()
         {
-            IList<T> lst = new List<T>();
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            lst = db.Query(sql);
-            return lst;
+            return db.Query(sql);
         }
 
         public T QuerySingle<T>(string sql) where T : new()
         {
-            T obj = default(T);
             MySqlPersistent<T> db = new MySqlPersistent<T>(this.connection, this.trans);
-            obj = db.QuerySingle(sql);
-            return obj;
+            return db.QuerySingle(sql);
         }
 
 

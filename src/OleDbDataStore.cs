@@ -280,10 +280,8 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>() where T : new()
         {
-            IList<T> data = new List<T>();
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.Query();
-            return data;
+            return pst.Query();
         }
 
         public T QuerySingle<T>(string sql, params object[] args) where T : new()
@@ -294,34 +292,26 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>(string sql, params object[] args) where T : new()
         {
-            IList<T> data = new List<T>();
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.Query(sql, args);
-            return data;
+            return pst.Query(sql, args);
         }
 
         public IList<T> QueryWithPage<T>(int page, int pageSize, string sql) where T : new()
         {
-            IList<T> data = new List<T>();
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.QueryWithPage(page, pageSize, sql);
-            return data;
+            return pst.QueryWithPage(page, pageSize, sql);
         }
 
         public IList<T> Query<T>(string sql) where T : new()
         {
-            IList<T> data = new List<T>();
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.Query(sql);
-            return data;
+            return pst.Query(sql);
         }
 
         public T QuerySingle<T>(string sql) where T : new()
         {
-            T data = default(T);
             Persistent<T> pst = new Persistent<T>(connection, trans);
-            data = pst.QuerySingle(sql);
-            return data;
+            return pst.QuerySingle(sql);
         }
 
         public int CallStoreProcedure(string procedure, params object[] args)
@@ -350,7 +340,6 @@ namespace LANVATIA.Persistent
         public string[] CallStoreProcedure(string procedureName, object[] inParams, string[] outParams)
         {
             string[] result;
-            int count = 0;
             OleDbParameter oleDbParameter;
             try
             {
@@ -373,7 +362,7 @@ namespace LANVATIA.Persistent
                         oleDbParameter.Direction = ParameterDirection.Output;
                         com.Parameters.Add(oleDbParameter);
                     }
-                    count = com.ExecuteNonQuery();
+                    com.ExecuteNonQuery();
                     // Only output parameters are returned, in the order of outParams; a null
                     // output value would fail on ToString.
                     result = com.Parameters.Cast<OleDbParameter>().Where(x => x.Direction == ParameterDirection.Output).Select(x => x.Value.ToString()).ToArray();

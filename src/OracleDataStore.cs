@@ -534,10 +534,8 @@ namespace LANVATIA.Persistent
         {
             try
             {
-                 IList<T> result = new List<T>();
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.Query();
-                 return result;
+                 return p.Query();
             }
             catch (Exception ex)
             {
@@ -566,10 +564,8 @@ namespace LANVATIA.Persistent
             try
             {
                  sql = ReplaceParameters(sql);
-                 IList<T> result = new List<T>();
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.Query(sql, args);
-                 return result;
+                 return p.Query(sql, args);
             }
             catch (Exception ex)
             {
@@ -583,10 +579,8 @@ namespace LANVATIA.Persistent
             try
             {
                  sql = ReplaceParameters(sql);
-                 IList<T> result = new List<T>();
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.QueryWithPage(page, pageSize, sql);
-                 return result;
+                 return p.QueryWithPage(page, pageSize, sql);
             }
             catch (Exception ex)
             {
@@ -600,10 +594,8 @@ namespace LANVATIA.Persistent
             try
             {
                  sql = ReplaceParameters(sql);
-                 IList<T> result = new List<T>();
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.Query(sql);
-                 return result;
+                 return p.Query(sql);
             }
             catch (Exception ex)
             {
@@ -617,10 +609,8 @@ namespace LANVATIA.Persistent
             try
             {
                  sql = ReplaceParameters(sql);
-                 T result = default(T);
                  PersistentOracle<T> p = new PersistentOracle<T>(connection, trans);
-                 result = p.QuerySingle(sql);
-                 return result;
+                 return p.QuerySingle(sql);
             }
             catch (Exception ex)
             {
@@ -700,7 +690,7 @@ namespace LANVATIA.Persistent
                             command.Parameters.Add(oParam);
                         }
 
-                        var result = command.ExecuteNonQuery();
+                        command.ExecuteNonQuery();
 
                         // Values come back as strings in the same order as outParams. An output
                         // left null reaches ToString as DBNull and gives an empty string.

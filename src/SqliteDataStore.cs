@@ -215,12 +215,10 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>() where T : new()
         {
-            IList<T> objs = new List<T>();
             // Passing the current transaction means object reads can see rows written earlier in
             // the same transaction.
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            objs = persistent.Query();
-            return objs;
+            return persistent.Query();
         }
 
         public T QuerySingle<T>(string sql, params object[] args) where T : new()
@@ -231,34 +229,26 @@ namespace LANVATIA.Persistent
 
         public IList<T> Query<T>(string sql, params object[] args) where T : new()
         {
-            IList<T> objs = new List<T>();
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            objs = persistent.Query(sql, args);
-            return objs;
+            return persistent.Query(sql, args);
         }
 
         public IList<T> QueryWithPage<T>(int page, int pageSize, string sql) where T : new()
         {
-            IList<T> objs = new List<T>();
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            objs = persistent.QueryWithPage(page, pageSize, sql);
-            return objs;
+            return persistent.QueryWithPage(page, pageSize, sql);
         }
 
         public IList<T> Query<T>(string sql) where T : new()
         {
-            IList<T> objs = new List<T>();
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            objs = persistent.Query(sql);
-            return objs;
+            return persistent.Query(sql);
         }
 
         public T QuerySingle<T>(string sql) where T : new()
         {
-            T obj = default(T);
             SqlitePersistent<T> persistent = new SqlitePersistent<T>(connection, trans);
-            obj = persistent.QuerySingle(sql);
-            return obj;
+            return persistent.QuerySingle(sql);
         }
 
         public int CallStoreProcedure(string procedure, params object[] args)

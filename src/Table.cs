@@ -55,10 +55,8 @@ namespace LANVATIA.Persistent
 		/* List */
 		public IEnumerator<T> GetEnumerator()
 		{
-			IList<T> data = new List<T>();
 			string sql = "select * from " + VisitExpression(expression);
-			data = db.Query<T>(sql);
-			return data.GetEnumerator();
+			return db.Query<T>(sql).GetEnumerator();
 		}
 
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -102,11 +100,9 @@ namespace LANVATIA.Persistent
 		}
 		
 		public IList<T> Query(Expression<Func<T,bool>> expression) {
-			IList<T> data = new List<T>();
 			string sql = "select * from " + tableName + " where " + VisitExpression(expression);
 			Console.WriteLine(sql);
-			data = db.Query<T>(sql);
-			return data;
+			return db.Query<T>(sql);
 		}
 		
 		public int Update(Expression<Func<T, T>> updater)
@@ -208,9 +204,7 @@ namespace LANVATIA.Persistent
 
 		private string VisitBinaryExpression(BinaryExpression b)
 		{
-			string result = "";
-			
-			result = VisitExpression(b.Left);
+			string result = VisitExpression(b.Left);
 			// A null constant and a captured null both visit as NULL, which takes IS and IS NOT.
 			string right = VisitExpression(b.Right);
 			switch (b.NodeType) {
