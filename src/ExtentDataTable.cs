@@ -76,7 +76,7 @@ namespace LANVATIA.Persistent
             if (value.GetType() != typeof(DBNull))
             {
                 // Convert.ToDateTime parses strings with the current culture.
-                result = (DateTime?)Convert.ToDateTime(value);
+                result = Convert.ToDateTime(value);
             }
             return result;
         }

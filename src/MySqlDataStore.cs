@@ -354,7 +354,7 @@ namespace LANVATIA.Persistent
             int j = 0;
             for (int i = 0; i < sql.Length; i++)
             {
-                if (sql[i] == Convert.ToChar("?"))
+                if (sql[i] == '?')
                 {
                     sb.Append("@param" + j.ToString() + " ");
                     j++;

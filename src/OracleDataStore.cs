@@ -342,7 +342,7 @@ namespace LANVATIA.Persistent
                  sql = sql.Substring(0, sql.Length - 1)+" ";
                  // "1=1" lets each key condition be appended as "AND ..." with no special case for
                  // the first one.
-                 sql += string.Format("WHERE 1=1 ");
+                 sql += "WHERE 1=1 ";
 
                  //拼出主键的约束
                  foreach (DataColumn column in pk)
@@ -398,7 +398,7 @@ namespace LANVATIA.Persistent
                  // This trims the trailing space of "DELETE FROM x " and adds it back, so the text
                  // stays the same before WHERE is appended.
                  sql = sql.Substring(0, sql.Length - 1) + " ";
-                 sql += string.Format("WHERE 1=1 ");
+                 sql += "WHERE 1=1 ";
 
                  //拼出主键的约束
                  foreach (DataColumn column in pk)
@@ -677,7 +677,7 @@ namespace LANVATIA.Persistent
 
                             // Inputs are bound before outputs, so the procedure's IN parameters
                             // come first in the collection.
-                            command.Parameters.Add(String.Format(":param{0}", i), param == null ? (Object)DBNull.Value : param);
+                            command.Parameters.Add(String.Format(":param{0}", i), param == null ? DBNull.Value : param);
                         }
 
                         //output参数

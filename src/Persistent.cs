@@ -401,7 +401,7 @@ namespace LANVATIA.Persistent
                 foreach (ColumnInfo col in columns)
                 {
                     columnsString += "[" + col.MapTo + "],";
-                    valuesString += string.Format("?,");
+                    valuesString += "?,";
                 }
             }
             else
@@ -409,7 +409,7 @@ namespace LANVATIA.Persistent
                 foreach (ColumnInfo col in columns)
                 {
                     columnsString += col.MapTo + ",";
-                    valuesString += string.Format("?,", col.MapTo);
+                    valuesString += "?,";
                 }
             }
 

@@ -346,7 +346,7 @@ namespace LANVATIA.Persistent
                 foreach (ColumnInfo col in columns)
                 {
                     columnsString += col.MapTo + ",";
-                    valuesString += string.Format("?,",col.MapTo);
+                    valuesString += "?,";
                 }
             }
             sql = string.Format("insert into {0} ({1}) values ({2})", table, columnsString.Remove(columnsString.Length - 1, 1), valuesString.Remove(valuesString.Length - 1, 1));

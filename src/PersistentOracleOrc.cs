@@ -117,7 +117,7 @@ namespace LANVATIA.Persistent
             List<T> list = new List<T>();
             // The SQL may use '?' placeholders; they are rewritten to :PARAM0, :PARAM1 and so on,
             // so args[i] must line up with the i-th '?' in the text.
-            using (OracleCommand cmd = new OracleCommand(ParseSegmentArgsString(sql), connection as OracleConnection))
+            using (OracleCommand cmd = new OracleCommand(ParseSegmentArgsString(sql), connection))
             {
                 if (trans != null)
                     cmd.Transaction = trans;
@@ -203,7 +203,7 @@ namespace LANVATIA.Persistent
                 foreach (ColumnInfo info in columns)
                 {
                     name += info.MapTo + ",";
-                    val += string.Format("?,", info.MapTo);
+                    val += "?,";
 
                 }
             }
