@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using MySql.Data.MySqlClient;
-using System.Data.OleDb;
-using System.Data;
 
 
 namespace LANVATIA.Persistent

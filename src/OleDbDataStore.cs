@@ -4,9 +4,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Linq;
 using System.Linq.Expressions;
-using System.Runtime.Remoting;
 using System.Text;
-using MySql.Data.MySqlClient;
 
 namespace LANVATIA.Persistent
 {

@@ -2,15 +2,8 @@ namespace LANVATIA.Persistent
 {
     using System;
     using System.Collections.Generic;
-    using System.Collections;
-    using System.Data;
-    using System.Data.Common;
     using System.Data.OleDb;
-    using MySql.Data.MySqlClient;
-    using Oracle.ManagedDataAccess.Client;
-    using System.Data.SQLite;
     using System.Reflection;
-    using System.Linq.Expressions;
 
 
     /// <summary>

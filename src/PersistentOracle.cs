@@ -1,7 +1,6 @@
 using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections.Generic;
-using System.Data;
 
 namespace LANVATIA.Persistent
 {

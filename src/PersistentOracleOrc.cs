@@ -2,8 +2,6 @@ using Oracle.ManagedDataAccess.Client;
 
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.Linq;
 using System.Reflection;
 
 

@@ -2,11 +2,9 @@ namespace LANVATIA.Persistent
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Data;
 	using System.Globalization;
 	using System.Linq.Expressions;
 	using System.Linq;
-	using System.Runtime.CompilerServices;
 	using System.Reflection;
 	
 	public class Table<T> : IQueryable<T>, IOrderedQueryable<T>, IQueryProvider where T : new()
