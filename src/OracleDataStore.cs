@@ -205,8 +205,8 @@ namespace LANVATIA.Persistent
                      using (OracleDataReader reader = cmd.ExecuteReader())
                      {
                          table = new DataTable();
-                         DataTable dataTable = reader.GetSchemaTable();
-                         foreach (DataRow row in dataTable.Rows)
+                         DataTable schemaTable = reader.GetSchemaTable();
+                         foreach (DataRow row in schemaTable.Rows)
                          {
                              String fieldName = row["ColumnName"].ToString();
                              Type type = (Type)row["DataType"];
@@ -226,19 +226,19 @@ namespace LANVATIA.Persistent
                          while (reader.Read())
                          {
                              DataRow newRow = table.NewRow();
-                             for (int columIndex = 0; columIndex < table.Columns.Count; columIndex++)
+                             for (int columnIndex = 0; columnIndex < table.Columns.Count; columnIndex++)
                              {
                                  // Columns retyped to double are read with GetDouble so the value
                                  // fits the column type. A null is checked first because GetDouble
                                  // cannot read DBNull.
-                                 if (table.Columns[columIndex].DataType == typeof(double))
+                                 if (table.Columns[columnIndex].DataType == typeof(double))
                                  {
-                                     newRow[columIndex] =
-                                         (reader.IsDBNull(columIndex)) ? (Object)DBNull.Value : reader.GetDouble(columIndex);
+                                     newRow[columnIndex] =
+                                         (reader.IsDBNull(columnIndex)) ? (Object)DBNull.Value : reader.GetDouble(columnIndex);
                                  }
                                  else
                                  {
-                                     newRow[columIndex] = reader[columIndex];
+                                     newRow[columnIndex] = reader[columnIndex];
                                  }
                              }
                              table.Rows.Add(newRow);

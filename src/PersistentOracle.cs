@@ -210,8 +210,8 @@ namespace LANVATIA.Persistent
                         result.Add(item);
                         foreach (ColumnInfo c in columns)
                         {
-                            object dstValue = reader[c.MapTo];
-                            if (dstValue.GetType() == typeof(DBNull))
+                            object dbValue = reader[c.MapTo];
+                            if (dbValue.GetType() == typeof(DBNull))
                             {
                                 // 如果是Nullable类型字段，则不处理，保持为NULL值。
                                 continue;
@@ -222,7 +222,7 @@ namespace LANVATIA.Persistent
                             // 将数据库的值转换为字段类型
                             if (!c.DataType.IsGenericType)
                             {
-                                itemValue = Convert.ChangeType(dstValue, c.DataType);
+                                itemValue = Convert.ChangeType(dbValue, c.DataType);
                             }
                             else
                             {
@@ -230,7 +230,7 @@ namespace LANVATIA.Persistent
                                 Type genericTypeDefinition = c.DataType.GetGenericTypeDefinition();
                                 if (genericTypeDefinition == typeof(Nullable<>))
                                 {
-                                    itemValue = Convert.ChangeType(dstValue, Nullable.GetUnderlyingType(c.DataType));
+                                    itemValue = Convert.ChangeType(dbValue, Nullable.GetUnderlyingType(c.DataType));
                                 }
                             }
 
@@ -295,8 +295,8 @@ namespace LANVATIA.Persistent
                         {
                             try
                             {
-                                object dstValue = reader[c.MapTo];
-                                if (dstValue.GetType() == typeof(DBNull))
+                                object dbValue = reader[c.MapTo];
+                                if (dbValue.GetType() == typeof(DBNull))
                                 {
                                     // 如果是Nullable类型字段，则不处理，保持为NULL值。
                                     continue;
@@ -307,7 +307,7 @@ namespace LANVATIA.Persistent
                                 // 将数据库的值转换为字段类型
                                 if (!c.DataType.IsGenericType)
                                 {
-                                    itemValue = Convert.ChangeType(dstValue, c.DataType);
+                                    itemValue = Convert.ChangeType(dbValue, c.DataType);
                                 }
                                 else
                                 {
@@ -315,7 +315,7 @@ namespace LANVATIA.Persistent
                                     Type genericTypeDefinition = c.DataType.GetGenericTypeDefinition();
                                     if (genericTypeDefinition == typeof(Nullable<>))
                                     {
-                                        itemValue = Convert.ChangeType(dstValue, Nullable.GetUnderlyingType(c.DataType));
+                                        itemValue = Convert.ChangeType(dbValue, Nullable.GetUnderlyingType(c.DataType));
                                     }
                                 }
 
